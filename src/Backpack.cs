@@ -278,5 +278,65 @@ namespace Backpack
         /// A zero scale axis counts as 1, so the division never yields infinity.
         /// </summary>
         private static float Nz(float v) => Mathf.Abs(v) < 1e-5f ? 1f : v;
+
+        /// <summary>
+        /// The rig, once: a root at Origin on a free layer, an orthographic camera filming the
+        /// 4x4 board into the texture, a fixed exposure, and a key and a fill lamp per cell.
+        /// </summary>
+        private static void Build()
+        {
+            try
+            {
+                for (int l = 31; l > 0 && _layer < 0; l--)
+                    if (string.IsNullOrEmpty(LayerMask.LayerToName(l))) _layer = l;
+                if (_layer < 0) throw new InvalidOperationException("no free layer");
+
+                _root = new GameObject("Backpack.Preview") { layer = _layer, };
+                UnityEngine.Object.DontDestroyOnLoad(_root);
+                _root.hideFlags = HideFlags.HideAndDontSave;
+                _root.transform.position = Origin;
+
+                _rt = new RenderTexture(N * CellPx, N * CellPx, 24) { name = "Backpack.Preview" };
+                _rt.Create();
+
+                var eye = new GameObject("Camera") { layer = _layer, };
+                eye.transform.SetParent(_root.transform, false);
+                eye.transform.position = Origin + Vector3.back * 5f;
+                _cam = eye.AddComponent<Camera>();
+                _cam.orthographic = true;
+                _cam.orthographicSize = N / 2f;
+                _cam.nearClipPlane = 0.1f;
+                _cam.farClipPlane = 10f;
+                _cam.cullingMask = 1 << _layer;
+                _cam.clearFlags = CameraClearFlags.SolidColor;
+                _cam.backgroundColor = Clear;
+                _cam.targetTexture = _rt;
+                _cam.enabled = false;
+                var hdCam = eye.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
+                hdCam.clearColorMode = UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData.ClearColorMode.Color;
+                hdCam.backgroundColorHDR = Clear;
+                hdCam.volumeLayerMask = 1 << _layer;
+
+                var look = new GameObject("Volume") { layer = _layer, };
+                look.transform.SetParent(_root.transform, false);
+                _volume = look.AddComponent<UnityEngine.Rendering.Volume>();
+                _volume.isGlobal = true;
+                _volume.priority = 100f;
+                _volume.profile = ScriptableObject.CreateInstance<UnityEngine.Rendering.VolumeProfile>();
+                _exposure = _volume.profile.Add<UnityEngine.Rendering.HighDefinition.Exposure>(true);
+                _exposure.mode.Override(UnityEngine.Rendering.HighDefinition.ExposureMode.Fixed);
+                _exposure.fixedExposure.Override(Ev);
+
+                for (int i = 0; i < N * N; i++)
+                {
+                    Lamp(CellCentre(i) + new Vector3(-0.5f, 0.6f, -0.8f), KeyLumen);
+                    Lamp(CellCentre(i) + new Vector3(0.6f, -0.3f, -0.6f), FillLumen);
+                }
+            }
+            catch (Exception e)
+            {
+                Fail("building", e);
+            }
+        }
     }
 }

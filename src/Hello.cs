@@ -97,7 +97,7 @@ namespace Backpack
         {
             // Kick mode records each kick in KickLog and disconnects the client. Any other policy
             // keeps the client and locks the pack for the whole lobby.
-            if (Plugin.MissingMod.Value == MissingModPolicy.Kick)
+            if (Plugin.MissingMod.Value == MissingModAction.Kick)
             {
                 KickLog.Add(string.Format("{0}: {1}", cid, why));
                 Plugin.Log.LogWarning(string.Format("Backpack: kicking client {0}: {1}", cid, why));

@@ -68,20 +68,20 @@ internal static class Net
         mm.RegisterNamedMessageHandler(AskMsg, (s, r) => { if (IsHost) SendFull(s); });
         mm.RegisterNamedMessageHandler(StateMsg, (s, r) => { if (IsHost) return;
             r.ReadValueSafe(out int p); r.ReadValueSafe(out int hand); r.ReadValueSafe(out ulong handId);
-            // A State carries exactly Pack.Cap ids, so the read count must match the count
+            // A State carries exactly Pack.Slots ids, so the read count must match the count
             // SendState writes.
-            var ids = new ulong[Pack.Cap];
-            for (int i = 0; i < Pack.Cap; i++) r.ReadValueSafe(out ids[i]);
+            var ids = new ulong[Pack.Slots];
+            for (int i = 0; i < Pack.Slots; i++) r.ReadValueSafe(out ids[i]);
             Pack.ApplyState(p, ids, hand, handId); });
         mm.RegisterNamedMessageHandler(FullMsg, (s, r) => { if (IsHost) return;
             r.ReadValueSafe(out int tier); r.ReadValueSafe(out bool locked);
             var prices = new int[3]; for (int i = 0; i < 3; i++) r.ReadValueSafe(out prices[i]);
             // n comes from the host; each of the n entries is read as a player index followed by
-            // Pack.Cap ids.
+            // Pack.Slots ids.
             r.ReadValueSafe(out int n);
             var all = new Dictionary<int, ulong[]>();
-            for (int k = 0; k < n; k++) { r.ReadValueSafe(out int p); var ids = new ulong[Pack.Cap];
-                for (int i = 0; i < Pack.Cap; i++) r.ReadValueSafe(out ids[i]); all[p] = ids; }
+            for (int k = 0; k < n; k++) { r.ReadValueSafe(out int p); var ids = new ulong[Pack.Slots];
+                for (int i = 0; i < Pack.Slots; i++) r.ReadValueSafe(out ids[i]); all[p] = ids; }
             Pack.ApplyFull(tier, locked, prices, all); });
         mm.RegisterNamedMessageHandler(DropMsg, (s, r) => { if (IsHost) return;
             r.ReadValueSafe(out int p); r.ReadValueSafe(out int n);
@@ -169,11 +169,11 @@ internal static class Net
     internal static void SendState(int player, ulong[] ids, int hand, ulong handId, ulong to = ulong.MaxValue)
     {
         if (!IsHost) return;
-        // Buffer size 144 is 4 + 4 + 8 header bytes plus 16 × 8 id bytes, which assumes Pack.Cap
+        // Buffer size 144 is 4 + 4 + 8 header bytes plus 16 × 8 id bytes, which assumes Pack.Slots
         // is 16.
         using var w = new FastBufferWriter(144, Allocator.Temp);
         w.WriteValueSafe(player); w.WriteValueSafe(hand); w.WriteValueSafe(handId);
-        for (int i = 0; i < Pack.Cap; i++) w.WriteValueSafe(ids[i]);
+        for (int i = 0; i < Pack.Slots; i++) w.WriteValueSafe(ids[i]);
         // ulong.MaxValue means broadcast. A State addressed to the host itself is dropped, since
         // the host already holds the state.
         if (to != ulong.MaxValue) { if (to != NetworkManager.ServerClientId) NM.CustomMessagingManager.SendNamedMessage(StateMsg, to, w); return; }
@@ -194,7 +194,7 @@ internal static class Net
         foreach (var kv in all)
         {
             int p = kv.Key; w.WriteValueSafe(p);
-            for (int i = 0; i < Pack.Cap; i++) w.WriteValueSafe(kv.Value[i]);
+            for (int i = 0; i < Pack.Slots; i++) w.WriteValueSafe(kv.Value[i]);
         }
         // Fragmented delivery is used because the message grows with the player count and can
         // exceed one packet.

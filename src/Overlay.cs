@@ -29,7 +29,7 @@ internal class Overlay : MonoBehaviour
         int diff = 0;
         var local_ids = Pack.Of(local);
         var host_ids = Pack.LastFromHost(local);
-        for (int i = 0; i < Pack.Cap; i++)
+        for (int i = 0; i < Pack.Slots; i++)
         {
             // When nothing has come from the host for this player yet, b is 0 and only the
             // held-object checks can flag a slot.

@@ -114,9 +114,10 @@ namespace Backpack
         }
     }
 
-    [BepInPlugin("tordania.stonewards.backpack", "Backpack", "1.1.0")]
+    [BepInPlugin("tordania.stonewards.backpack", "Backpack", Version)]
     public class Plugin : BaseUnityPlugin
     {
+        internal const string Version = "1.1.0";
         internal static ManualLogSource Log;
         internal const int BaseSlots = 2;
         internal const int MaxSlots = 12;

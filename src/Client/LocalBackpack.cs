@@ -86,7 +86,7 @@ namespace Backpack.Client
                     notice = BackpackOps.Sort(player, _bp);
                     break;
                 case BackpackAction.Discard:
-                    if (BackpackOps.Discard(_bp, in msg, out _, out _, out _) == BackpackOps.Outcome.Ok)
+                    if (BackpackOps.Discard(_bp, in msg, out _, out _, out _) == 0)
                         notice = BackpackOps.BackpackChanged;
                     break;
             }

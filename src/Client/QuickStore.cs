@@ -40,7 +40,7 @@ namespace Backpack.Client
             player = null;
             inv = null;
             if (!BackpackClient.InMatch) return false;
-            if (InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.GameAction) return false;
+            if (InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.Game) return false;
             if (BackpackWindow.Instance != null && BackpackWindow.Instance.IsOpen) return false;
             player = Match.LocalPlayer;
             inv = player != null ? player.InventorySystem : null;

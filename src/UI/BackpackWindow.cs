@@ -73,7 +73,7 @@ internal class BackpackWindow : MonoBehaviour
         ResetSelection();
         ResetDrag();
         // Update closes the window as soon as the game leaves this state.
-        InputManager.Instance.SetState(InputManager.InputState.ShowingMenu, true);
+        InputManager.Instance.SetState(InputManager.InputState.GeneralMenu, true);
     }
 
     public void Close(bool restoreInput = true)
@@ -169,7 +169,7 @@ internal class BackpackWindow : MonoBehaviour
             return;
 
         // Leaving the menu state or the match closes the window from outside.
-        if (InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.ShowingMenu || !BackpackClient.InMatch)
+        if (InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.GeneralMenu || !BackpackClient.InMatch)
         {
             Close();
             return;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Backpack.Data;
 using MyBox;
 using UnityEngine;
 using RPG;

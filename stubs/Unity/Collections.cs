@@ -1,0 +1,6 @@
+// Stand-in for Unity.Collections: the Allocator the netcode buffers take.
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
