@@ -35,6 +35,48 @@ namespace Backpack.Tests
             return Output;
         }
 
+        /// <summary>Starts the example and keeps it running: the test writes commands with Send and
+        /// waits for what it prints with WaitFor (two-player tests run two of these).</summary>
+        public Live Start(string game, string args) => new Live(new ProcessStartInfo("dotnet", $"\"{Dll(game)}\" --data \"{Dir}\" {args}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
+
+        public sealed class Live : IDisposable
+        {
+            readonly Process _p;
+            readonly System.Text.StringBuilder _out = new System.Text.StringBuilder();
+            int _seen;
+
+            internal Live(ProcessStartInfo psi)
+            {
+                _p = new Process { StartInfo = psi };
+                _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+                _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+                _p.Start();
+                _p.BeginOutputReadLine();
+                _p.BeginErrorReadLine();
+            }
+
+            public string Output { get { lock (_out) return _out.ToString(); } }
+
+            public void Send(string lines) { _p.StandardInput.Write(lines.Replace("\r", "") + "\n"); _p.StandardInput.Flush(); }
+
+            /// <summary>Waits until the output printed since the last WaitFor holds text; returns that part.</summary>
+            public string WaitFor(string text, int seconds = 30)
+            {
+                var until = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < until)
+                {
+                    string all = Output;
+                    int at = all.IndexOf(text, _seen, StringComparison.Ordinal);
+                    if (at >= 0) { string part = all.Substring(_seen, at + text.Length - _seen); _seen = at + text.Length; return part; }
+                    System.Threading.Thread.Sleep(20);
+                }
+                throw new TimeoutException($"no '{text}' in:\n{Output}");
+            }
+
+            public void Dispose() { try { if (!_p.HasExited) _p.Kill(true); } catch (InvalidOperationException) { } _p.Dispose(); }
+        }
+
         public string File(string relative) => System.IO.File.ReadAllText(Path.Combine(Dir, relative));
 
         public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
