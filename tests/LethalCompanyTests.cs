@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -16,10 +18,10 @@ namespace Backpack.Tests
         }
 
         // Screen points of the panel at 1920x1080: cell i's centre, the UNPACK button, a point past the panel.
-        static string At(int cell) => $"{633 + 118 * (cell % 4)} {656 - 118 * (cell / 4)}";
-        const string Unpack = "690 205", Outside = "1600 600";
-        static string Click(int cell) => $"press {At(cell)}\nrelease\n";
-        static string Hold(string kind) => $"spawn {kind}\ngrab\nwait 0.2\n";
+        internal static string At(int cell) => $"{633 + 118 * (cell % 4)} {656 - 118 * (cell / 4)}";
+        internal const string Unpack = "690 205", Outside = "1600 600";
+        internal static string Click(int cell) => $"press {At(cell)}\nrelease\n";
+        internal static string Hold(string kind) => $"spawn {kind}\ngrab\nwait 0.2\n";
 
         // What the last `screen` printed.
         static string LastScreen(string o) => o.Substring(o.LastIndexOf("--- screen ---"));
@@ -267,6 +269,186 @@ namespace Backpack.Tests
             Assert.Contains("pack: tier 1, 8 unlocked, slots [Tin cup #1006, -, -, -, -, Tin cup #1004, Brass bell #1005, -,", o);
             Assert.Contains("pack: tier 0, 4 unlocked, slots [Tin cup #1006, Tin cup #1004, Brass bell #1005, -, -,", o);
             Assert.Contains("terminal: Not in a game.", o);
+        }
+    
+        [Fact]
+        public void The_host_checks_each_pack_request_against_what_it_sees()
+        {
+            string o = Play("config VerboseLog true\nreq unpack\n" + Hold("cup") + "key x\nwait 0.6\n" + Hold("crate") +
+                            "req move 0 9\nreq swap 0 4 1005\nreq swap 0 1 999\nreq swap 0 1 1005\nreq drop 1\nreq drop 0 0 77\ndie\nreq unpack");
+            foreach (string why in new[] { "unpack from player 0: pack empty", "Move(0,9) from player 0: bad slots",
+                "Swap(0,4) from player 0: pack slot locked", "Swap(0,1) from player 0: hand slot 0 holds 1005, asker saw 999",
+                "Swap(0,1) from player 0: two-handed", "drop of slot 1 from player 0: slot empty",
+                "drop of slot 0 from player 0: slot 0 holds 1004, asker saw 77", "unpack from player 0: player not alive" })
+                Assert.Contains("Backpack: refused " + why, o);
+        }
+    }
+
+    /// <summary>Two or three example processes in one lobby: a host on a free loopback port and players joining it.</summary>
+    public class LethalCompanyNetTests
+    {
+        sealed class Lobby : IDisposable
+        {
+            readonly ExampleRun _run = new ExampleRun();
+            readonly List<ExampleRun.Live> _live = new List<ExampleRun.Live>();
+            readonly string _port;
+            public readonly ExampleRun.Live Host;
+
+            public Lobby(string hostScript)
+            {
+                Host = Start("host", "--host 0");
+                Host.WaitFor("hosting on port ");
+                _port = Host.WaitFor("\n").Trim();
+                Do(Host, hostScript);
+            }
+
+            public ExampleRun.Live Join(string name, string flags = "") => Start(name, $"--join {_port} --address 127.0.0.1 {flags}");
+
+            ExampleRun.Live Start(string name, string args)
+            {
+                var p = _run.Start("LethalCompany", $"{args} --data \"{Path.Combine(_run.Dir, name)}\"");
+                _live.Add(p);
+                return p;
+            }
+
+            public void Dispose()
+            {
+                foreach (var p in _live) p.Dispose();
+                _run.Dispose();
+            }
+        }
+
+        // Plays a script and returns what it printed.
+        static string Do(ExampleRun.Live p, string script)
+        {
+            p.Send(script + "\nwait 0");
+            return p.WaitFor("> wait 0\n");
+        }
+
+        static string Hold(string kind) => LethalCompanyTests.Hold(kind);
+        static string At(int cell) => LethalCompanyTests.At(cell);
+
+        [Fact]
+        public void A_modded_joiner_says_hello_and_a_silent_one_is_kicked_with_the_reason()
+        {
+            using var lobby = new Lobby("config HelloSeconds 5");
+            var a = lobby.Join("a");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            lobby.Host.WaitFor("Backpack: client 1 said hello (0.1.0)");
+            var b = lobby.Join("b", "--no-mod");
+            b.WaitFor("disconnected: This lobby uses Backpack 0.1. Install it from Thunderstore.");
+            lobby.Host.WaitFor("Backpack: kicking client 2: sent no hello in 5 s");
+            a.WaitFor("Player2 left the ship");   // the modded player stays
+        }
+
+        [Fact]
+        public void Under_Warn_another_version_locks_the_pack_for_everyone()
+        {
+            using var lobby = new Lobby("config MissingMod Warn");
+            var a = lobby.Join("a");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            var b = lobby.Join("b", "--no-mod");
+            b.WaitFor("Player2 joined the ship");
+            b.Send("hello 0.1.7");
+            lobby.Host.WaitFor("Backpack: client 2 said hello (0.1.7)");   // only major.minor counts
+            b.Send("hello 0.2.0");
+            lobby.Host.WaitFor("[Tip] Backpack locked: A player joined without Backpack 0.1 (has Backpack 0.2.0, the host 0.1.0).");
+            string o = Do(a, "wait 0.2\ntype buy backpack\nleave\nkey b\nscreen");
+            Assert.Contains("terminal: Backpack is locked for this lobby.", o);
+            Assert.Contains("Backpack locked for this lobby", o.Substring(o.IndexOf("--- screen ---")));
+        }
+
+        [Fact]
+        public void The_clients_pack_goes_through_the_host_and_both_see_the_same()
+        {
+            using var lobby = new Lobby("config VerboseLog true");
+            var a = lobby.Join("a", "--modmenu");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            string o = Do(a, "config VerboseLog true\n" + Hold("cup") + "key b\nwait 0.2\n" + LethalCompanyTests.Click(0) + "wait 0.8\nkey b\n" +
+                             Hold("bell") + "key x\nwait 0.8\nkey b\n" + $"press {At(1)}\nmove {At(1)}\nmove {At(3)}\nrelease\nwait 0.3\npack\nhands");
+            Assert.Contains("Backpack: full state", o.Substring(o.IndexOf("> key b"), o.IndexOf("> press") - o.IndexOf("> key b")));   // opening asks
+            string both = "pack: tier 0, 4 unlocked, slots [Tin cup #1004, -, -, Brass bell #1005, -,", hidden = "carried: Tin cup #1004 pocketed True, visible False";
+            Assert.Contains(both, o);
+            Assert.Contains(hidden, o);
+            o = Do(lobby.Host, "pack 1\nhands 1");
+            Assert.Contains(both, o);
+            Assert.Contains(hidden, o);
+
+            // The host hitches; the second drag-out of slot 0 reaches it after the first one emptied the slot.
+            lobby.Host.Send("lag 1.5");
+            lobby.Host.WaitFor("> lag 1.5");
+            string drag = $"press {At(0)}\nmove {LethalCompanyTests.Outside}\nrelease\n";
+            o = Do(a, drag + drag + "wait 2\npack\nuse Sync overlay = on\nwait 0.1\nscreen\n" +
+                      $"press {LethalCompanyTests.Unpack}\nwait 1.2\nrelease\nwait 0.3\npack");
+            lobby.Host.WaitFor("Backpack: refused drop of slot 0 from player 1: slot empty");
+            Assert.Contains("pack: tier 0, 4 unlocked, slots [-, -, -, Brass bell #1005, -,", o);
+            Assert.Contains("in sync", o);
+            Assert.Contains("Backpack: Player1 dropped 1 item(s) (unpack or locked rows) [1005]", o);
+            Assert.Contains("pack: tier 0, 4 unlocked, slots [-, -, -, -, -,", Do(lobby.Host, "pack 1"));
+        }
+
+        [Fact]
+        public void A_client_buys_a_row_at_the_hosts_price_and_a_refusal_gives_its_credits_back()
+        {
+            using var lobby = new Lobby("config Row2 120\ncredits 600");
+            var a = lobby.Join("a");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            string o = Do(a, "credits 500\ntype backpack\ntype buy backpack\ntype confirm\nwait 0.5\nterminal");
+            Assert.Contains("* Row 2: 8 pack slots // $120  <- next", o);   // the host's price, not this client's 150
+            Assert.Contains("Your new balance is $380.\n(credits 380)", o);   // at once
+            Assert.Contains("(credits 480)", o.Substring(o.LastIndexOf("> terminal")));   // the host's credits, synced
+            lobby.Host.WaitFor("Backpack: client 1 bought row 2 for $120; credits now 480");
+            Do(lobby.Host, "config Row3 250\ncredits 10");
+            o = Do(a, "wait 0.2\ntype buy backpack\ntype confirm\nwait 0.5\nterminal");
+            Assert.Contains("Total cost of item: $250.", o);
+            Assert.Contains("[Tip] Backpack: Backpack row not bought: Not enough credits ($10 of $250).", o);
+            Assert.Contains("(credits 10)", o.Substring(o.LastIndexOf("> terminal")));
+        }
+
+        [Fact]
+        public void Dying_or_leaving_spills_the_pack_everywhere_and_the_host_clears_gone_items()
+        {
+            using var lobby = new Lobby(Hold("cup") + "key x\nwait 0.6");
+            var a = lobby.Join("a");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            Do(a, Hold("bell") + "key x\nwait 0.8\n" + Hold("cup") + "key x\nwait 0.8");
+            lobby.Host.Send("despawn 1006");
+            lobby.Host.WaitFor("Backpack: p1 slot 1: item 1006 is gone; clearing");
+            Assert.Contains("slots [Brass bell #1005, -, -, -,", Do(a, "wait 0.2\npack"));
+            lobby.Host.Send("die");
+            string spill = "Backpack: Player0 spilled 1 pack item(s) (drop, fall True) [1004]";
+            lobby.Host.WaitFor(spill);
+            a.WaitFor(spill);
+            Assert.Contains("Backpack.Clank on ItemAudio", Do(a, "sounds"));
+            Assert.Contains("Backpack.Clank on ItemAudio", Do(lobby.Host, "sounds"));
+            a.Send("offline");
+            lobby.Host.WaitFor("Backpack: Player1 spilled 1 pack item(s) (disconnect, fall True) [1005]");
+            Assert.DoesNotContain("Clank", Do(lobby.Host, "sounds"));
+        }
+
+        [Fact]
+        public void A_joiner_gets_the_pack_after_the_held_items_and_again_at_landing_and_takeoff()
+        {
+            using var lobby = new Lobby("config VerboseLog true\n" + Hold("bell") + "key x\nwait 0.6\n" + Hold("cup"));
+            var a = lobby.Join("a");
+            lobby.Host.WaitFor("Synced 1 held object(s) to client 1");   // the cup; the stowed bell is left out
+            lobby.Host.WaitFor("Backpack: sent the pack state to joining client 1 (stowed items kept out of the vanilla held-item sync)");
+            a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            string o = Do(a, "hands 0\n" + Hold("cup") + Hold("bell"));
+            Assert.Contains("hands: [*Tin cup #1005, -, -, -] holding Tin cup #1005", o);
+            Assert.Contains("carried: Brass bell #1004 pocketed True, visible False", o);
+            a.Send("offline");
+            lobby.Host.WaitFor("Player1 left the ship");
+            var b = lobby.Join("b");
+            lobby.Host.WaitFor("Backpack: player 1 joined; hand slot 1 -> 0");   // a had left it on slot 1
+            b.WaitFor("Backpack: the host has Backpack 0.1.0");
+            Do(b, "config VerboseLog true");
+            lobby.Host.Send("land");
+            lobby.Host.WaitFor("Backpack: resync at landing");
+            b.WaitFor("Backpack: full state");
+            lobby.Host.Send("takeoff");
+            lobby.Host.WaitFor("Backpack: resync at takeoff");
+            b.WaitFor("Backpack: full state");
         }
     }
 }

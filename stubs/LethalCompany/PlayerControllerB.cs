@@ -1,5 +1,6 @@
 // Stand-in for the game's player (GameNetcodeStuff.PlayerControllerB): four hand slots and a utility slot,
-// grabbing by a ray from the camera, dropping, switching slots, carry weight and the input handlers.
+// grabbing by a ray from the camera, dropping, switching slots, carry weight and the input handlers. A grab
+// and a death happen on every machine (Rpc).
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -26,6 +27,17 @@ namespace GameNetcodeStuff
         public QuickMenuManager quickMenuManager;
         public InputActionMap input;
         private float _grabDone;
+
+        /// <summary>This machine's player from now on; a joining client then asks the host who holds what.</summary>
+        public void BecomeLocalPlayer()
+        {
+            isPlayerControlled = true;
+            gameplayCamera.enabled = true;
+            BindInput();
+            GameNetworkManager.Instance.localPlayerController = this;
+            if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening && !IsServer)
+                StartOfRound.Instance.SyncAlreadyHeldObjectsServerRpc((int)NetworkManager.Singleton.LocalClientId);
+        }
 
         /// <summary>The local player's controls (the game's default bindings).</summary>
         public void BindInput()
@@ -67,6 +79,19 @@ namespace GameNetcodeStuff
             if (slot < 0) return;
             isGrabbingObjectAnimation = true;
             _grabDone = Time.time + grabObjectAnimationTime;
+            Hold(g, slot);
+            int index = (int)playerClientId;
+            Rpc.ToOthers("LC.Grab", w => { w.WriteValueSafe(index); w.WriteValueSafe(g.NetworkObjectId); w.WriteValueSafe(slot); });
+        }
+
+        /// <summary>Another machine's player grabbed an item: this machine's copy of that player takes it.</summary>
+        public void GrabbedElsewhere(GrabbableObject g, int slot)
+        {
+            if (g != null && !g.isHeld) Hold(g, slot);
+        }
+
+        private void Hold(GrabbableObject g, int slot)
+        {
             g.isHeld = true;
             g.hasHitGround = false;
             g.playerHeldBy = this;
@@ -119,6 +144,22 @@ namespace GameNetcodeStuff
             itemToDrop.isInElevator = droppedInElevator;
             itemToDrop.isInFactory = isInsideFactory;
             itemToDrop.DiscardItem();
+        }
+
+        /// <summary>The local player dies: the hands empty on every machine.</summary>
+        public void Die()
+        {
+            DiedElsewhere();
+            int index = (int)playerClientId;
+            Rpc.ToOthers("LC.Died", w => w.WriteValueSafe(index));
+        }
+
+        public void DiedElsewhere()
+        {
+            if (isPlayerDead) return;
+            DropAllHeldItems();
+            isPlayerDead = true;
+            Debug.Log($"{playerUsername} died");
         }
 
         /// <summary>Death or leaving: every hand item goes down at the player's feet.</summary>

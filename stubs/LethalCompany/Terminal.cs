@@ -58,6 +58,7 @@ public class Terminal : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
     {
+        if (IsServer) Rpc.ToClients("LC.Credits", w => { w.WriteValueSafe(newGroupCredits); w.WriteValueSafe(numItemsInShip); });
         groupCredits = newGroupCredits;
         numberOfItemsInDropship = numItemsInShip;
     }

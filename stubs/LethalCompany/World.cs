@@ -1,5 +1,6 @@
 // Stand-in for the game's scenes: the ship with four players, the terminal, the HUD, a door to the factory and
-// a few item kinds. Every machine builds the same scene, so the object ids match.
+// a few item kinds. Every machine builds the same scene, so the object ids match; a joining client builds it with no
+// local player and takes the one the host gives it.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using TMPro;
@@ -11,7 +12,7 @@ public static class World
 {
     public static readonly Dictionary<string, Item> Kinds = new Dictionary<string, Item>();
 
-    /// <summary>Builds the ship scene; `local` is this machine's player index.</summary>
+    /// <summary>Builds the ship scene after the network started; `local` is this machine's player index (-1 on a joining client).</summary>
     public static void Build(int local)
     {
         var nm = NetworkManager.Singleton;
@@ -45,7 +46,7 @@ public static class World
             eye.transform.SetParent(go.transform, false);
             eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             p.gameplayCamera = eye.AddComponent<Camera>();
-            p.gameplayCamera.enabled = i == local;
+            p.gameplayCamera.enabled = false;
             p.localItemHolder = p.serverItemHolder = eye.transform;
             p.helmetLight = eye.AddComponent<Light>();
             p.helmetLight.enabled = false;
@@ -54,16 +55,21 @@ public static class World
             players[i] = p;
             no.Spawn();
         }
-        var me = players[local];
-        me.isPlayerControlled = true;
-        me.BindInput();
-        gnm.localPlayerController = me;
-
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         round.allPlayerScripts = players;
         round.allItemsList = items;
         round.propsContainer = ship;
-        round.ClientPlayerList[(ulong)local] = local;
+        if (local >= 0)
+        {
+            round.ClientPlayerList[(ulong)local] = local;
+            players[local].BecomeLocalPlayer();
+        }
+        if (nm != null && nm.IsListening)
+        {
+            Rpc.Register();
+            nm.OnClientConnectedCallback += round.OnClientConnect;
+            nm.OnClientDisconnectCallback += round.OnClientDisconnect;
+        }
         var scrap = new GameObject("SpawnedScrap").transform;
         new GameObject("RoundManager").AddComponent<RoundManager>().spawnedScrapContainer = scrap;
         var door = new GameObject("EntranceTeleportA").AddComponent<EntranceTeleport>();
@@ -117,17 +123,19 @@ public static class World
             light.flashlightBulb.enabled = light.flashlightBulbGlow.enabled = false;
         }
         item.spawnPrefab = go;
+        NetworkManager.Singleton?.AddNetworkPrefab(go);
         list.itemsList.Add(item);
         Kinds[name.ToLowerInvariant().Split(' ')[^1]] = item;
     }
 
-    /// <summary>A new item of a kind, spawned on the network at a point.</summary>
+    /// <summary>Host: a new item of a kind, spawned on the network at a point (scrap with its value on every machine).</summary>
     public static GrabbableObject Spawn(Item kind, Vector3 at)
     {
         var go = Object.Instantiate(kind.spawnPrefab, at, Quaternion.identity, StartOfRound.Instance.propsContainer);
         var g = go.GetComponent<GrabbableObject>();
         g.NetworkObject.Spawn();
-        if (kind.isScrap) g.SetScrapValue(Random.Range(kind.minValue, kind.maxValue));
+        if (kind.isScrap)
+            RoundManager.Instance.SyncScrapValuesClientRpc(new[] { new NetworkObjectReference(g.NetworkObject) }, new[] { Random.Range(kind.minValue, kind.maxValue) });
         return g;
     }
 

@@ -116,6 +116,8 @@ namespace StubNet
 
         internal TcpLink TryAccept() => _listener.Pending() ? TcpLink.Accept(_listener) : null;
 
+        internal int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
         internal void Stop() => _listener.Stop();
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity.Netcode's NetworkManager, CustomMessagingManager and NetworkSpawnManager:
 // one process is one machine; the host listens on a loopback TCP port, players join it, and named
-// messages travel as frames. The host's messages to itself are handled on the next pump.
+// messages travel as frames. The host's messages to itself are handled on the next pump. Objects
+// spawned from a registered prefab appear on every client (and on a joiner), with the host's ids.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +29,8 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
+        /// The port the host listens on (the one the system gave for port 0).
+        public int Port => _listener != null ? _listener.Port : 0;
         /// Why the host ended this client's connection (empty when it gave none).
         public string DisconnectReason { get; private set; } = "";
 
@@ -37,7 +40,7 @@ namespace Unity.Netcode
         public event Action OnServerStarted;
         public event Action OnClientStarted;
 
-        private const byte Approve = 1, Named = 2, Kick = 3;
+        private const byte Approve = 1, Named = 2, Kick = 3, SpawnObject = 4, DespawnObject = 5;
 
         private readonly List<ulong> _clientIds = new List<ulong>();
         private readonly Dictionary<ulong, TcpLink> _links = new Dictionary<ulong, TcpLink>();
@@ -47,6 +50,7 @@ namespace Unity.Netcode
         private TcpHost _listener;
         private TcpLink _server;
         private ulong _nextClientId = 1;
+        private readonly Dictionary<uint, GameObject> _prefabs = new Dictionary<uint, GameObject>();
 
         private void Awake()
         {
@@ -60,6 +64,16 @@ namespace Unity.Netcode
         {
             Shutdown();
             if (Singleton == this) Singleton = null;
+        }
+
+        /// Objects spawned from this prefab are built on the clients from their copy of it.
+        public void AddNetworkPrefab(GameObject prefab)
+        {
+            var no = prefab.GetComponent<NetworkObject>();
+            uint hash = 2166136261;
+            foreach (char c in prefab.name) hash = (hash ^ c) * 16777619;
+            no.GlobalObjectIdHash = hash;
+            _prefabs[hash] = prefab;
         }
 
         // ---------- the host program's part ----------
@@ -146,6 +160,7 @@ namespace Unity.Netcode
                     w.Write(Approve);
                     w.Write(id);
                     Send(fresh, w);
+                    foreach (var no in SpawnManager.SpawnedObjects.Values) SendSpawn(fresh, no);
                     OnClientConnectedCallback?.Invoke(id);
                 }
                 int selfCount = _toSelf.Count;
@@ -190,6 +205,19 @@ namespace Unity.Netcode
                 DisconnectReason = r.ReadString();
                 LostHost();
             }
+            else if (kind == SpawnObject && !IsServer && _prefabs.TryGetValue(r.ReadUInt32(), out var prefab))
+            {
+                ulong id = r.ReadUInt64(), owner = r.ReadUInt64();
+                var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                var turn = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                if (SpawnManager.SpawnedObjects.ContainsKey(id)) return;
+                var no = Instantiate(prefab, at, turn).GetComponent<NetworkObject>();
+                no.NetworkObjectId = id;
+                no.OwnerClientId = owner;
+                no.Spawn();
+            }
+            else if (kind == DespawnObject && !IsServer && SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out var gone))
+                gone.Despawn();
         }
 
         private void LostHost()
@@ -208,6 +236,38 @@ namespace Unity.Netcode
             _clientIds.Remove(clientId);
             if (later) _kicked.Enqueue(clientId);
             else OnClientDisconnectCallback?.Invoke(clientId);
+        }
+
+        // Host: a spawned prefab copy goes to every client; scene objects (no prefab) exist there already.
+        internal void Spawned(NetworkObject no)
+        {
+            if (IsServer) foreach (var link in _links.Values) SendSpawn(link, no);
+        }
+
+        internal void Despawned(NetworkObject no)
+        {
+            if (!IsServer) return;
+            foreach (var link in _links.Values)
+            {
+                var w = new BinaryWriter(new MemoryStream());
+                w.Write(DespawnObject);
+                w.Write(no.NetworkObjectId);
+                Send(link, w);
+            }
+        }
+
+        private static void SendSpawn(TcpLink link, NetworkObject no)
+        {
+            if (no.GlobalObjectIdHash == 0) return;
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write(SpawnObject);
+            w.Write(no.GlobalObjectIdHash);
+            w.Write(no.NetworkObjectId);
+            w.Write(no.OwnerClientId);
+            Vector3 at = no.transform.position;
+            Quaternion turn = no.transform.rotation;
+            foreach (float f in new[] { at.x, at.y, at.z, turn.x, turn.y, turn.z, turn.w }) w.Write(f);
+            Send(link, w);
         }
 
         private static void Send(TcpLink link, BinaryWriter w)

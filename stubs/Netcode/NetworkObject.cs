@@ -1,5 +1,6 @@
 // Stand-in for Unity.Netcode's NetworkObject, NetworkBehaviour and NetworkObjectReference: ids and
-// owners only. Both machines build the same scene, so spawning registers an object and sends nothing.
+// owners. Both machines build the same scene, so spawning a scene object registers it and sends nothing;
+// the host's copies of a registered prefab are sent to the clients, and so is their despawn.
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -10,11 +11,24 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; set; }
         public ulong OwnerClientId { get; set; }
         public bool IsSpawned { get; private set; }
+        /// Which registered prefab this is a copy of (0 for a scene object).
+        [SerializeField] internal uint GlobalObjectIdHash;
 
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkManager.Singleton.SpawnManager.Add(this);
             IsSpawned = true;
+            NetworkManager.Singleton.Spawned(this);
+        }
+
+        /// Host: removes the object on every machine (a client does this when the host says so).
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            NetworkManager.Singleton.Despawned(this);
+            IsSpawned = false;
+            NetworkManager.Singleton.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            if (destroy) Destroy(gameObject);
         }
 
         private void OnDestroy()
