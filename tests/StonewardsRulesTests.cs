@@ -8,6 +8,7 @@ using BackpackOps = sw::Backpack.Server.BackpackOps;
 using PlayerBackpack = sw::Backpack.Server.PlayerBackpack;
 using ActionMsg = sw::Backpack.Net.BackpackActionMsg;
 using Notice = sw::Backpack.Net.Notice;
+using BackpackNet = sw::Backpack.Net.BackpackNet;
 
 namespace Backpack.Tests
 {
@@ -130,6 +131,22 @@ namespace Backpack.Tests
             Assert.Equal(("ORE_IRON", 6), Slot(bp, 1));
             Assert.Equal(("SWORD_STEEL", 1), Slot(bp, 2));
             Assert.Equal(0, BackpackOps.Discard(bp, new ActionMsg { Slots = new[] { 2 }, ItemIds = new[] { "ORE_IRON" }, Counts = new[] { 1 } }, out _, out _, out _));
+        }
+
+        [Fact]
+        public void Wire_ProtocolIsTheLastSuffix_StateCutToTheShortestArray_TruncatedHelloReadsAsNothing()
+        {
+            sw::Backpack.Plugin.Log ??= new BepInEx.Logging.ManualLogSource("Backpack");
+            Assert.Equal(new[] { 3, 2, 0, 0, 0 }, System.Array.ConvertAll(new[] { "1.1.0|p3", "x|p3|p2", "1.1.0", "1.1.0|pz", null }, BackpackNet.ParseProtocol));
+            BackpackNet.RegisterSerializers();
+            var w = new Mirror.NetworkWriter();
+            w.Write(new sw::Backpack.Net.BackpackStateMsg { Slots = 3, Revision = 7, ItemIds = new[] { "A", null }, Counts = new[] { 5, 0, 9 } });
+            var state = new Mirror.NetworkReader(w.ToArray()).Read<sw::Backpack.Net.BackpackStateMsg>();
+            Assert.Equal((2, 7, "A|", "5,0"), (state.Slots, state.Revision, string.Join("|", state.ItemIds), string.Join(",", state.Counts)));
+            // A hello without its slot count (another layout): the default, whose null Version the host drops.
+            var hello = new Mirror.NetworkWriter();
+            hello.WriteString("1.1.0|p3");
+            Assert.Null(new Mirror.NetworkReader(hello.ToArray()).Read<sw::Backpack.Net.BackpackHelloMsg>().Version);
         }
     }
 }

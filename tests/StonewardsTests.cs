@@ -9,14 +9,14 @@ namespace Backpack.Tests
         static string Run(ExampleRun run, string script) => run.Run("Stonewards", "--host 0", script);
 
         // The window's layout (1920x1080, one backpack row): backpack slot i and inventory entry e (2..13) centres.
-        const string Enter = "level enter\nwait 1\n";
-        const string OpenWindow = "wheel open\nwheel point downleft\nwait 0.1\nwheel close\nwait 0.5\n";
-        static string Click(int x, int y) => $"mouse {x} {y}\npress left\nrelease left\nwait 0.3\n";
-        static string Drag((int x, int y) from, (int x, int y) to, string button = "left")
+        internal const string Enter = "level enter\nwait 1\n";
+        internal const string OpenWindow = "wheel open\nwheel point downleft\nwait 0.1\nwheel close\nwait 0.5\n";
+        internal static string Click(int x, int y) => $"mouse {x} {y}\npress left\nrelease left\nwait 0.3\n";
+        internal static string Drag((int x, int y) from, (int x, int y) to, string button = "left")
             => $"mouse {from.x} {from.y}\npress {button}\nmouse {to.x} {to.y}\nrelease {button}\nwait 0.3\n";
-        static (int, int) Bp(int slots, int i) => (674 + (572 - (slots * 88 - 8)) / 2 + 40 + 88 * i, 453);
-        static (int, int) Inv(int entry) => (740 + 88 * ((entry - 2) % 6), 605 + 88 * ((entry - 2) / 6));
-        static string Stow(int entry) => $"inv select {entry}\nhold f 0.7\n";
+        internal static (int, int) Bp(int slots, int i) => (674 + (572 - (slots * 88 - 8)) / 2 + 40 + 88 * i, 453);
+        internal static (int, int) Inv(int entry) => (740 + 88 * ((entry - 2) % 6), 605 + 88 * ((entry - 2) / 6));
+        internal static string Stow(int entry) => $"inv select {entry}\nhold f 0.7\n";
 
         static void Slots(ExampleRun run, string body)
         {

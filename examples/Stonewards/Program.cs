@@ -1,11 +1,21 @@
 // The host's part for the Stonewards plugin: builds the stand-in scene, lets the BepInEx stand-in load
-// Backpack.Plugin from Backpack.Stonewards.dll, starts a Mirror host on --host PORT and reads one command a line
-// from standard input (see Help). --data DIR holds the BepInEx config folder and Application.persistentDataPath.
+// Backpack.Plugin from Backpack.Stonewards.dll, hosts a Mirror lobby on --host PORT (0: a free port, printed) or
+// joins one with --join PORT (--address ADDRESS, the loopback 127.0.0.1 unless given) and reads one command a line
+// from standard input (see Help). --data DIR holds the BepInEx config folder and Application.persistentDataPath. --no-mod runs without the
+// plugin (a player who lacks the mod); --hello VERSION makes the plugin's hello name VERSION (another build of the
+// mod); --clash adds another mod's message type whose network id equals the plugin's hello.
+// Frames run while no command is waiting, at 60 a second of real time; `wait` runs them as fast as it can when
+// this instance is alone, and in real time while another process is in the lobby.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
@@ -27,13 +37,27 @@ namespace Example
   inv | inv add ITEM COUNT | inv select INDEX
   lang pt|en | menu open|close pause|craft
   shop | shop buy INDEX | shop close | gold AMOUNT
-  api list | api remove SLOT ITEM COUNT | api local | api watch";
+  api list | api remove SLOT ITEM COUNT | api local | api watch
+  net | disconnect | connect | lag SECONDS";
 
         static int _notices, _sounds;
+        static readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+        static readonly Stopwatch Clock = Stopwatch.StartNew();
+        static double _frameDue;
+        static string _address;
+        static int _port;
 
         static int Main(string[] args)
         {
-            int port = int.Parse(Arg(args, "--host") ?? "7777", CultureInfo.InvariantCulture);
+            new Thread(() =>
+            {
+                string read;
+                while ((read = Console.ReadLine()) != null) Lines.Add(read);
+                Lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            string join = Arg(args, "--join");
+            _port = int.Parse(join ?? Arg(args, "--host") ?? "7777", CultureInfo.InvariantCulture);
+            _address = Arg(args, "--address") ?? "127.0.0.1";
             string data = Path.GetFullPath(Arg(args, "--data") ?? "run-data");
             Application.persistentDataPath = data;
             Paths.BepInExRootPath = Path.Combine(data, "BepInEx");
@@ -41,14 +65,24 @@ namespace Example
 
             Host.BeforeUpdate += NetworkLoop.Pump;
             StonewardsScene.Build();
-            Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Backpack.Stonewards.dll"));
-            if (!NetworkServer.StartHost(port)) return 1;
-            StonewardsScene.SpawnPlayer(NetworkServer.localConnection, "Host", 76561198000000001UL, true);
+            if (args.Contains("--clash")) AddClashingMessage();
+            if (!args.Contains("--no-mod"))
+            {
+                Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Backpack.Stonewards.dll"));
+                if (Arg(args, "--hello") is string hello)
+                {
+                    var write = Writer<Backpack.Net.BackpackHelloMsg>.write;
+                    Writer<Backpack.Net.BackpackHelloMsg>.write = (w, m) => { m.Version = hello; write(w, m); };
+                }
+            }
+            if (join != null ? !Connect() : !StonewardsLobby.Host(_port, "Host", 76561198000000001UL)) return 1;
+            if (join == null) Console.WriteLine("hosting on port " + NetworkServer.Port);
             Step(1);
 
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            while (!Lines.IsCompleted)
             {
+                // No command waiting: the game keeps running.
+                if (!Lines.TryTake(out var line)) { Step(1, true); continue; }
                 var a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (a.Length == 0 || a[0].StartsWith("#")) continue;
                 Console.WriteLine("> " + line.Trim());
@@ -57,8 +91,26 @@ namespace Example
                 catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
                 { Console.WriteLine("bad command: " + e.Message + "\n" + Help); }
             }
-            NetworkServer.Shutdown();
+            if (NetworkServer.active) NetworkServer.Shutdown();
+            else NetworkClient.Disconnect();
             return 0;
+        }
+
+        static bool Connect()
+        {
+            bool ok = StonewardsLobby.Join(_address, _port, "Guest", 76561198000000002UL);
+            Console.WriteLine(ok ? $"joined {_address}:{_port}" : $"cannot join {_address}:{_port}");
+            return ok;
+        }
+
+        // Another mod's message type, named so that its 16-bit network id is BackpackHelloMsg's.
+        static void AddClashingMessage()
+        {
+            var module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("OtherMod"), AssemblyBuilderAccess.Run).DefineDynamicModule("OtherMod");
+            var type = module.DefineType("OtherMod.ChatMsg9009", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout,
+                typeof(ValueType), new[] { typeof(NetworkMessage) }).CreateType();
+            var id = typeof(NetworkMessageId<>).MakeGenericType(type).GetField("Id").GetValue(null);
+            Console.WriteLine($"{type.FullName}: network id {id}, BackpackHelloMsg: {NetworkMessageId<Backpack.Net.BackpackHelloMsg>.Id}");
         }
 
         static string Arg(string[] args, string name)
@@ -108,6 +160,11 @@ namespace Example
                 case "shop": Shop(a); break;
                 case "gold": ResourceManager.Instance.AddMetaCurrency(int.Parse(a[1])); Console.WriteLine("gold: " + ResourceManager.Instance.metaCurrency); break;
                 case "api": Api(a); break;
+                case "net": Net(); break;
+                case "disconnect": NetworkClient.Disconnect(); break;
+                case "connect": Connect(); break;
+                // The process hangs: no frames, nothing sent or handled.
+                case "lag": Thread.Sleep(TimeSpan.FromSeconds(F(a[1]))); break;
                 default: throw new ArgumentException(a[0]);
             }
             Step(1);
@@ -120,11 +177,21 @@ namespace Example
             _ => Enum.Parse<KeyCode>(name, true),
         };
 
-        /// <summary>Runs frames, printing the notices that popped up and the sounds that played.</summary>
-        static void Step(int frames)
+        // Another process is in the lobby.
+        static bool Networked => NetworkServer.active ? NetworkServer.connections.Count > 1 : NetworkClient.isConnected;
+
+        /// <summary>Runs frames, printing the notices that popped up and the sounds that played; in real time
+        /// (60 a second) when paced or networked.</summary>
+        static void Step(int frames, bool paced = false)
         {
             for (int i = 0; i < frames; i++)
             {
+                if (paced || Networked)
+                {
+                    double now = Clock.Elapsed.TotalSeconds;
+                    if (_frameDue > now) Thread.Sleep(TimeSpan.FromSeconds(_frameDue - now));
+                    _frameDue = Math.Max(_frameDue, now) + 1.0 / Host.FramesPerSecond;
+                }
                 Host.Step();
                 var shown = NotificationHolder.Instance.Shown;
                 for (; _notices < shown.Count; _notices++) Console.WriteLine("[notice] " + shown[_notices].Notification.Description);
@@ -181,6 +248,17 @@ namespace Example
             }
             foreach (var b in Chainloader.ManagerObject.GetComponents<MonoBehaviour>())
                 Console.WriteLine($"component {b.GetType().Name}: {(b.isActiveAndEnabled ? "enabled" : "disabled")}");
+        }
+
+        static void Net()
+        {
+            if (NetworkServer.active)
+                Console.WriteLine("net: host, connections " + string.Join(", ", NetworkServer.connections.Values
+                    .Select(c => c.connectionId + (c.identity != null ? " " + c.identity.GetComponent<FirstPersonController>().playerName : ""))));
+            else Console.WriteLine("net: client, " + (NetworkClient.isConnected ? "connected" : "not connected"));
+            foreach (var identity in (NetworkServer.active ? NetworkServer.spawned : NetworkClient.spawned).Values)
+                Console.WriteLine($"spawned {identity.netId}: {identity.name} asset 0x{identity.assetId:X8} ("
+                    + string.Join(", ", identity.GetComponents<MonoBehaviour>().Select(b => b.GetType().Name)) + ")");
         }
 
         static void Wheel(string[] a)

@@ -29,6 +29,9 @@ namespace Mirror
         private static int _nextConnectionId = 1;
         private static uint _nextNetId = 1;
 
+        /// The loopback port the server listens on (the one the system gave when started on port 0).
+        public static int Port => _listener != null ? _listener.Port : 0;
+
         /// Starts the server on the loopback port and the host's own client (connection 0, ready).
         public static bool StartHost(int port)
         {

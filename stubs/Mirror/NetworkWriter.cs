@@ -41,6 +41,8 @@ namespace Mirror
 
         public void WriteUInt(uint value) { for (int i = 0; i < 32; i += 8) WriteByte((byte)(value >> i)); }
 
+        public void WriteULong(ulong value) { WriteUInt((uint)value); WriteUInt((uint)(value >> 32)); }
+
         public void WriteFloat(float value) => WriteUInt((uint)BitConverter.SingleToInt32Bits(value));
 
         public void WriteVector3(Vector3 value) { WriteFloat(value.x); WriteFloat(value.y); WriteFloat(value.z); }
@@ -97,6 +99,8 @@ namespace Mirror
         public ushort ReadUShort() => (ushort)(ReadByte() | ReadByte() << 8);
 
         public uint ReadUInt() { uint v = 0; for (int i = 0; i < 32; i += 8) v |= (uint)ReadByte() << i; return v; }
+
+        public ulong ReadULong() => ReadUInt() | (ulong)ReadUInt() << 32;
 
         public float ReadFloat() => BitConverter.Int32BitsToSingle((int)ReadUInt());
 

@@ -16,12 +16,13 @@ public class GameManager : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Loads a level: a new LevelManager, the scene type Level.</summary>
+    /// <summary>Loads a level: a new LevelManager, the scene type Level (the host's clients load it too).</summary>
     public void EnterLevel()
     {
         if (LevelManager.Instance != null) Destroy(LevelManager.Instance.gameObject);
         new GameObject("LevelManager").AddComponent<LevelManager>();
         SceneType = GameSceneType.Level;
+        StonewardsLobby.SceneChanged();
     }
 
     /// <summary>Back to the lobby: the level is unloaded.</summary>
@@ -30,6 +31,7 @@ public class GameManager : MonoBehaviour
         if (LevelManager.Instance != null) Destroy(LevelManager.Instance.gameObject);
         LevelManager.Instance = null;
         SceneType = GameSceneType.Lobby;
+        StonewardsLobby.SceneChanged();
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for Stonewards' player: FirstPersonController with its InventorySystem (entries with slot parameters,
-// SlotStruct), PlayerStats and PlayerEquipment. Commands run straight on the host (host mode only).
+// SlotStruct), PlayerStats and PlayerEquipment. Commands run on the host: a joined player's machine sends them there
+// (StonewardsLobby), and the host sends the changed entries and the pickup event back.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,9 +21,10 @@ public class FirstPersonController : NetworkBehaviour
     /// <summary>The server puts the amount of the item into the player's inventory, as a pickup.</summary>
     public void CmdForcePickupItem(FirstPersonController _Player, int _Amount, string _ItemID)
     {
+        if (!NetworkServer.active) { NetworkClient.SendCall(nameof(CmdForcePickupItem), w => { w.WriteVarInt(_Amount); w.WriteString(_ItemID); }); return; }
         var inv = _Player.InventorySystem;
         int added = _Amount - inv.AddItem(_ItemID, _Amount);
-        if (added > 0) GameEvents.ItemCollected(_ItemID, added);
+        if (added > 0) StonewardsLobby.Collected(_Player, _ItemID, added);
     }
 }
 
@@ -93,6 +95,7 @@ public class InventorySystem : NetworkBehaviour
         e.isDirty = false;
         InventoryEntries[_Index] = e;
         SavedEntries[_Index] = e;
+        StonewardsLobby.EntryChanged(this, _Index);
     }
 
     /// <summary>Puts items into bag entries (stacks with room first, then empty ones); returns what didn't fit.</summary>
@@ -121,6 +124,7 @@ public class InventorySystem : NetworkBehaviour
     /// <summary>The server takes the amount of the item out of the bag, last entries first.</summary>
     public void CmdRemoveItemQuantity(string _ItemID, int _Quantity)
     {
+        if (!NetworkServer.active) { NetworkClient.SendCall(nameof(CmdRemoveItemQuantity), w => { w.WriteString(_ItemID); w.WriteVarInt(_Quantity); }); return; }
         for (int i = InventoryEntries.Count - 1; i >= 2 && _Quantity > 0; i--)
         {
             var e = InventoryEntries[i];

@@ -66,7 +66,8 @@ public static class StonewardsScene
         game.IsInitialized = true;
     }
 
-    /// <summary>A player object for a connection (Mirror's player prefab), with a filled bag.</summary>
+    /// <summary>A player object (Mirror's player prefab), with a filled bag: on the host for a connection, on a
+    /// joining machine (conn null) as its local player.</summary>
     public static FirstPersonController SpawnPlayer(NetworkConnectionToClient conn, string name, ulong id, bool local)
     {
         var go = new GameObject("Player " + name);
@@ -84,7 +85,7 @@ public static class StonewardsScene
         inv.AddItem("ORE_IRON", 25);
         inv.AddItem("SWORD_STEEL", 1);
         inv.AddItem("GEM_RUBY", 3);
-        NetworkServer.AddPlayerForConnection(conn, go);
+        if (conn != null) NetworkServer.AddPlayerForConnection(conn, go);
         if (local) GameManager.Instance.LocalPlayer = player;
         return player;
     }
