@@ -26,7 +26,7 @@ namespace GameNetcodeStuff
         public AudioSource itemAudio, movementAudio;
         public QuickMenuManager quickMenuManager;
         public InputActionMap input;
-        private float _grabDone;
+        private int _grabDone;   // the frame the grab ends (in frames: the same length however long the game has run)
 
         /// <summary>This machine's player from now on; a joining client then asks the host who holds what.</summary>
         public void BecomeLocalPlayer()
@@ -59,7 +59,7 @@ namespace GameNetcodeStuff
 
         private void Update()
         {
-            if (isGrabbingObjectAnimation && Time.time >= _grabDone) isGrabbingObjectAnimation = false;
+            if (isGrabbingObjectAnimation && Time.frameCount >= _grabDone) isGrabbingObjectAnimation = false;
         }
 
         private bool Busy => !isPlayerControlled || isPlayerDead || inTerminalMenu || isTypingChat ||
@@ -78,7 +78,7 @@ namespace GameNetcodeStuff
             int slot = ItemSlots[currentItemSlot] == null ? currentItemSlot : System.Array.IndexOf(ItemSlots, null);
             if (slot < 0) return;
             isGrabbingObjectAnimation = true;
-            _grabDone = Time.time + grabObjectAnimationTime;
+            _grabDone = Time.frameCount + Mathf.RoundToInt(grabObjectAnimationTime * Host.FramesPerSecond);
             Hold(g, slot);
             int index = (int)playerClientId;
             Rpc.ToOthers("LC.Grab", w => { w.WriteValueSafe(index); w.WriteValueSafe(g.NetworkObjectId); w.WriteValueSafe(slot); });

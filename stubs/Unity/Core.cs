@@ -16,13 +16,16 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
+        // Summed in double, as the engine does, so a float clock doesn't drift as the game runs.
+        private static double _time, _unscaledTime;
+
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            unscaledTime = (float)(_unscaledTime += dt);
             deltaTime = dt * timeScale;
-            time += deltaTime;
+            time = (float)(_time += (double)dt * timeScale);
         }
     }
 
