@@ -26,6 +26,14 @@ namespace Backpack.Tests
         // What the last `screen` printed.
         static string LastScreen(string o) => o.Substring(o.LastIndexOf("--- screen ---"));
 
+        // A first start writes the config file; the player then edits one line of it.
+        static void EditConfig(ExampleRun run, string line, string edited)
+        {
+            Run(run, "wait 0.1");
+            string path = Path.Combine(run.Dir, "config/zenlebex.lethalcompany.backpack.cfg");
+            File.WriteAllText(path, File.ReadAllText(path).Replace(line, edited));
+        }
+
         [Fact]
         public void Boots_patches_the_game_and_ticks()
         {
@@ -48,9 +56,7 @@ namespace Backpack.Tests
         public void An_edited_config_takes_effect_at_the_next_start()
         {
             using var run = new ExampleRun();
-            Run(run, "wait 0.1");
-            string path = Path.Combine(run.Dir, "config/zenlebex.lethalcompany.backpack.cfg");
-            File.WriteAllText(path, File.ReadAllText(path).Replace("HudCounter = true", "HudCounter = false"));
+            EditConfig(run, "HudCounter = true", "HudCounter = false");
             string o = Run(run, "wait 1\nscreen");
             Assert.DoesNotContain("PACK 0/4", o);
             Assert.Contains("HudCounter = false", run.File("config/zenlebex.lethalcompany.backpack.cfg"));
@@ -59,7 +65,7 @@ namespace Backpack.Tests
         [Fact]
         public void B_opens_the_panel_which_swallows_item_input_and_closes_for_menus()
         {
-            string o = Play(Hold("flashlight") + "spawn cup\nkey b\ngrab\nkey g\nwait 0.2\nhands\nscreen\n" +
+            string o = Play("key b\nkey 1\nkey b\nhands\nkey 1\nhands\n" + Hold("flashlight") + "spawn cup\nkey b\ngrab\nkey g\nwait 0.2\nhands\nscreen\n" +
                             "menu open\nscreen\nmenu close\nkey b\nterminal\nleave\nscreen\nkey b\nkey b\nhands\nscreen");
             Assert.Contains("hands: [*Flashlight #1004, -, -, -] holding Flashlight #1004, weight 5 lb (carryWeight 1.05), look off", o);
             string open = o.Substring(o.IndexOf("--- screen ---"));
@@ -75,6 +81,9 @@ namespace Backpack.Tests
             Assert.DoesNotContain("BACKPACK", screens[3]);   // the terminal closed it
             Assert.DoesNotContain("BACKPACK", screens[4]);   // B again
             Assert.DoesNotContain("look off", o.Substring(o.LastIndexOf("hands: ")));   // closing gave the look back
+            string[] hands = o.Split("hands: ");
+            Assert.DoesNotContain("emoting", hands[1]);   // the emote key pressed in the panel did nothing
+            Assert.Contains("emoting", hands[2]);         // the same key with the panel closed
         }
 
         [Fact]
@@ -132,9 +141,7 @@ namespace Backpack.Tests
         public void Sounds_off_in_the_config_silences_the_pack()
         {
             using var run = new ExampleRun();
-            Run(run, "wait 0.1");
-            string path = Path.Combine(run.Dir, "config/zenlebex.lethalcompany.backpack.cfg");
-            File.WriteAllText(path, File.ReadAllText(path).Replace("Sounds = true", "Sounds = false"));
+            EditConfig(run, "Sounds = true", "Sounds = false");
             string o = Run(run, Hold("cup") + "key x\nwait 0.6\npack\nsounds");
             Assert.Contains("slots [Tin cup #1004,", o);
             Assert.Contains("sounds: \n", o.Replace("\r", ""));
@@ -248,9 +255,7 @@ namespace Backpack.Tests
         public void With_InputUtils_the_keys_come_from_its_actions_not_the_config()
         {
             using var run = new ExampleRun();
-            Run(run, "wait 0.1");
-            string path = Path.Combine(run.Dir, "config/zenlebex.lethalcompany.backpack.cfg");
-            File.WriteAllText(path, File.ReadAllText(path).Replace("PanelKey = <Keyboard>/b", "PanelKey = <Keyboard>/p"));
+            EditConfig(run, "PanelKey = <Keyboard>/b", "PanelKey = <Keyboard>/p");
             Assert.Contains("BACKPACK  0/4", Run(run, "key p\nscreen"));
             string o = Run(run, "key p\nscreen\nkey b\nscreen", "--inpututils");
             Assert.DoesNotContain("BACKPACK", o.Split("--- screen ---")[1]);
@@ -347,13 +352,15 @@ namespace Backpack.Tests
             using var lobby = new Lobby("config MissingMod Warn");
             var a = lobby.Join("a");
             a.WaitFor("Backpack: the host has Backpack 0.1.0");
+            Do(a, "config VerboseLog true");
             var b = lobby.Join("b", "--no-mod");
             b.WaitFor("Player2 joined the ship");
             b.Send("hello 0.1.7");
             lobby.Host.WaitFor("Backpack: client 2 said hello (0.1.7)");   // only major.minor counts
             b.Send("hello 0.2.0");
             lobby.Host.WaitFor("[Tip] Backpack locked: A player joined without Backpack 0.1 (has Backpack 0.2.0, the host 0.1.0).");
-            string o = Do(a, "wait 0.2\ntype buy backpack\nleave\nkey b\nscreen");
+            a.WaitFor("Backpack: full state, tier 0, locked True");
+            string o = Do(a, "type buy backpack\nleave\nkey b\nscreen");
             Assert.Contains("terminal: Backpack is locked for this lobby.", o);
             Assert.Contains("Backpack locked for this lobby", o.Substring(o.IndexOf("--- screen ---")));
         }
@@ -364,9 +371,16 @@ namespace Backpack.Tests
             using var lobby = new Lobby("config VerboseLog true");
             var a = lobby.Join("a", "--modmenu");
             a.WaitFor("Backpack: the host has Backpack 0.1.0");
-            string o = Do(a, "config VerboseLog true\n" + Hold("cup") + "key b\nwait 0.2\n" + LethalCompanyTests.Click(0) + "wait 0.8\nkey b\n" +
-                             Hold("bell") + "key x\nwait 0.8\nkey b\n" + $"press {At(1)}\nmove {At(1)}\nmove {At(3)}\nrelease\nwait 0.3\npack\nhands");
-            Assert.Contains("Backpack: full state", o.Substring(o.IndexOf("> key b"), o.IndexOf("> press") - o.IndexOf("> key b")));   // opening asks
+            Do(a, "config VerboseLog true\n" + Hold("cup"));
+            a.Send("key b");
+            Assert.Contains("> key b", a.WaitFor("Backpack: full state"));   // opening asks
+            a.Send(LethalCompanyTests.Click(0));
+            a.WaitFor("Backpack: state p1 [1004,");
+            a.Send("key b\n" + Hold("bell") + "key x");
+            a.WaitFor("Backpack: state p1 [1004,1005,");
+            a.Send($"key b\npress {At(1)}\nmove {At(1)}\nmove {At(3)}\nrelease");
+            a.WaitFor("Backpack: state p1 [1004,0,0,1005,");
+            string o = Do(a, "pack\nhands");
             string both = "pack: tier 0, 4 unlocked, slots [Tin cup #1004, -, -, Brass bell #1005, -,", hidden = "carried: Tin cup #1004 pocketed True, visible False";
             Assert.Contains(both, o);
             Assert.Contains(hidden, o);
@@ -378,9 +392,12 @@ namespace Backpack.Tests
             lobby.Host.Send("lag 1.5");
             lobby.Host.WaitFor("> lag 1.5");
             string drag = $"press {At(0)}\nmove {LethalCompanyTests.Outside}\nrelease\n";
-            o = Do(a, drag + drag + "wait 2\npack\nuse Sync overlay = on\nwait 0.1\nscreen\n" +
-                      $"press {LethalCompanyTests.Unpack}\nwait 1.2\nrelease\nwait 0.3\npack");
+            a.Send(drag + drag);
             lobby.Host.WaitFor("Backpack: refused drop of slot 0 from player 1: slot empty");
+            a.WaitFor("Backpack: state p1 [0,0,0,1005,");
+            a.Send($"pack\nuse Sync overlay = on\nwait 0.1\nscreen\npress {LethalCompanyTests.Unpack}\nwait 1.2\nrelease");
+            o = a.WaitFor("Backpack: state p1 [0,0,0,0,");
+            o += Do(a, "pack");
             Assert.Contains("pack: tier 0, 4 unlocked, slots [-, -, -, Brass bell #1005, -,", o);
             Assert.Contains("in sync", o);
             Assert.Contains("Backpack: Player1 dropped 1 item(s) (unpack or locked rows) [1005]", o);
@@ -393,13 +410,18 @@ namespace Backpack.Tests
             using var lobby = new Lobby("config Row2 120\ncredits 600");
             var a = lobby.Join("a");
             a.WaitFor("Backpack: the host has Backpack 0.1.0");
-            string o = Do(a, "credits 500\ntype backpack\ntype buy backpack\ntype confirm\nwait 0.5\nterminal");
+            a.Send("config VerboseLog true\ncredits 500\ntype backpack\ntype buy backpack\ntype confirm");
+            string o = a.WaitFor("Backpack: full state, tier 1");   // after the host's credits
+            o += Do(a, "terminal");
             Assert.Contains("* Row 2: 8 pack slots // $120  <- next", o);   // the host's price, not this client's 150
             Assert.Contains("Your new balance is $380.\n(credits 380)", o);   // at once
             Assert.Contains("(credits 480)", o.Substring(o.LastIndexOf("> terminal")));   // the host's credits, synced
             lobby.Host.WaitFor("Backpack: client 1 bought row 2 for $120; credits now 480");
             Do(lobby.Host, "config Row3 250\ncredits 10");
-            o = Do(a, "wait 0.2\ntype buy backpack\ntype confirm\nwait 0.5\nterminal");
+            a.WaitFor("Backpack: full state, tier 1");   // the host's new price
+            a.Send("type buy backpack\ntype confirm");
+            o = a.WaitFor("[Tip] Backpack: Backpack row not bought: Not enough credits ($10 of $250).");
+            o += Do(a, "terminal");
             Assert.Contains("Total cost of item: $250.", o);
             Assert.Contains("[Tip] Backpack: Backpack row not bought: Not enough credits ($10 of $250).", o);
             Assert.Contains("(credits 10)", o.Substring(o.LastIndexOf("> terminal")));
@@ -411,10 +433,14 @@ namespace Backpack.Tests
             using var lobby = new Lobby(Hold("cup") + "key x\nwait 0.6");
             var a = lobby.Join("a");
             a.WaitFor("Backpack: the host has Backpack 0.1.0");
-            Do(a, Hold("bell") + "key x\nwait 0.8\n" + Hold("cup") + "key x\nwait 0.8");
+            a.Send("config VerboseLog true\n" + Hold("bell") + "key x");
+            a.WaitFor("Backpack: state p1 [1005,");
+            a.Send(Hold("cup") + "key x");
+            a.WaitFor("Backpack: state p1 [1005,1006,");
             lobby.Host.Send("despawn 1006");
             lobby.Host.WaitFor("Backpack: p1 slot 1: item 1006 is gone; clearing");
-            Assert.Contains("slots [Brass bell #1005, -, -, -,", Do(a, "wait 0.2\npack"));
+            a.WaitFor("Backpack: state p1 [1005,0,");
+            Assert.Contains("slots [Brass bell #1005, -, -, -,", Do(a, "pack"));
             lobby.Host.Send("die");
             string spill = "Backpack: Player0 spilled 1 pack item(s) (drop, fall True) [1004]";
             lobby.Host.WaitFor(spill);

@@ -28,7 +28,7 @@ namespace Backpack.Tests
                 int port = int.Parse(Host.WaitFor("\n"));
                 Host.Send("level enter");
                 Host.WaitFor("> level enter");
-                Client = _clientRun.Start("Stonewards", $"--join {port} {clientArgs}");
+                Client = _clientRun.Start("Stonewards", $"--join {port} --address 127.0.0.1 {clientArgs}");
                 Client.WaitFor("joined 127.0.0.1:" + port);
             }
 
@@ -56,17 +56,19 @@ namespace Backpack.Tests
             client.WaitFor("TryGetLocalItems: True [0:14x ORE_COPPER]");
 
             // Disconnecting clears the client's state; back in the same match, the host hands the backpack back.
-            client.Send("disconnect\nwait 0.2\nconnect\nwait 1\napi local\n");
+            client.Send("disconnect\nwait 0.2\nconnect\n");
             client.WaitFor("LocalChanged: False []");
             host.WaitFor("Backpack: Guest voltou; mochila de 2 espaços devolvida (1 com itens).");
+            client.WaitFor("LocalChanged: True [0:14x ORE_COPPER]");
+            client.Send("api local\n");
             client.WaitFor("TryGetLocalItems: True [0:14x ORE_COPPER]");
 
             // The level ends: the host empties every backpack and destroys the beacon everywhere.
             host.Send("level leave\nwait 0.3\nnet\nwait 0.1\n");
             host.WaitFor("Backpack: fim da partida; 2 mochilas (1 espaços com itens) esvaziadas.");
             host.WaitFor("net: host, connections 0 Host, 2 Guest\n> wait 0.1");
-            client.Send("wait 0.3\nnet\napi local\n");
             client.WaitFor("LocalChanged: False []");
+            client.Send("net\napi local\n");
             client.WaitFor("net: client, connected\n> api local\nTryGetLocalItems: False []");
         }
 

@@ -15,36 +15,31 @@ namespace Backpack.Tests
     /// <summary>BackpackOps' rules, called in-process against a stand-in player (bag entries 2..13, 13 kept for potions).</summary>
     public class StonewardsRulesTests
     {
-        static readonly object World = new object();
-
         static FirstPersonController Player(params (int entry, string id, int count)[] bag)
         {
-            lock (World)
+            sw::Backpack.Plugin.Log ??= new BepInEx.Logging.ManualLogSource("Backpack");
+            if (ItemManager.Instance == null)
             {
-                sw::Backpack.Plugin.Log ??= new BepInEx.Logging.ManualLogSource("Backpack");
-                if (ItemManager.Instance == null)
+                var items = new GameObject("Items").AddComponent<ItemManager>();
+                foreach (var (id, stack, rarity) in new[] { ("ORE_COPPER", 20, Rarity.Common), ("ORE_IRON", 20, Rarity.Uncommon), ("SWORD_STEEL", 1, Rarity.Rare) })
                 {
-                    var items = new GameObject("Items").AddComponent<ItemManager>();
-                    foreach (var (id, stack, rarity) in new[] { ("ORE_COPPER", 20, Rarity.Common), ("ORE_IRON", 20, Rarity.Uncommon), ("SWORD_STEEL", 1, Rarity.Rare) })
-                    {
-                        var data = ScriptableObject.CreateInstance<ItemDataSO>();
-                        data.itemID = id; data.nameEn = id; data.isStackable = stack > 1; data.maxStackSize = stack; data.Rarity = rarity;
-                        items.items.Add(data);
-                    }
+                    var data = ScriptableObject.CreateInstance<ItemDataSO>();
+                    data.itemID = id; data.nameEn = id; data.isStackable = stack > 1; data.maxStackSize = stack; data.Rarity = rarity;
+                    items.items.Add(data);
                 }
-                var go = new GameObject("Player");
-                var player = go.AddComponent<FirstPersonController>();
-                var inv = go.AddComponent<InventorySystem>();
-                inv.player = player;
-                inv.Build(12, new Dictionary<int, string> { { 13, "POTION_HEALTH" } });
-                foreach (var (entry, id, count) in bag)
-                {
-                    var e = inv.InventoryEntries[entry];
-                    e.itemID = id; e.count = count;
-                    inv.InventoryEntries[entry] = e;
-                }
-                return player;
             }
+            var go = new GameObject("Player");
+            var player = go.AddComponent<FirstPersonController>();
+            var inv = go.AddComponent<InventorySystem>();
+            inv.player = player;
+            inv.Build(12, new Dictionary<int, string> { { 13, "POTION_HEALTH" } });
+            foreach (var (entry, id, count) in bag)
+            {
+                var e = inv.InventoryEntries[entry];
+                e.itemID = id; e.count = count;
+                inv.InventoryEntries[entry] = e;
+            }
+            return player;
         }
 
         static PlayerBackpack Pack(int slots, params (int slot, string id, int count)[] content)

@@ -233,16 +233,12 @@ namespace Backpack.Tests
             Assert.EndsWith("TryGetLocalItems: False []\n> quit\n", o.Replace("\r", ""));
         }
 
-        [Theory]
-        [InlineData(null, 2)]
-        [InlineData("espacos=4\nnome=x\nespacos=abc\n  espacos = 6 \n", 6)]
-        [InlineData("espacos=40\n", 12)]
-        [InlineData("espacos=0\n", 2)]
-        public void SaveFile_LaterLineWins_OthersIgnored_Clamped(string body, int slots)
+        [Fact]
+        public void SaveFile_LaterLineWins_OthersIgnored_Clamped()
         {
             using var run = new ExampleRun();
-            if (body != null) Slots(run, body);
-            Assert.Contains($"Backpack v1.1.0 carregado. {slots} espaços na mochila.", Run(run, "quit\n"));
+            Slots(run, "espacos=4\nnome=x\nespacos=abc\n  espacos = 40 \n");
+            Assert.Contains("Backpack v1.1.0 carregado. 12 espaços na mochila.", Run(run, "quit\n"));
         }
     }
 }

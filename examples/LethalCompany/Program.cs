@@ -261,7 +261,7 @@ static class Program
     {
         Console.WriteLine($"hands: [{string.Join(", ", me.ItemSlots.Select((g, i) => (i == me.currentItemSlot ? "*" : "") + Name(g)))}]" +
                           $" holding {Name(me.currentlyHeldObjectServer)}{(me.currentlyHeldObjectServer is FlashlightItem f && f.isBeingUsed ? " (lit)" : "")}, weight {(me == Me ? HUDManager.Instance.weightCounter.text : Mathf.RoundToInt((me.carryWeight - 1f) * 105f) + " lb")} (carryWeight {me.carryWeight:0.00})" +
-                          $"{(me.helmetLight.enabled ? ", helmet light on" : "")}{(me.disableLookInput ? ", look off" : "")}");
+                          $"{(me.helmetLight.enabled ? ", helmet light on" : "")}{(me.disableLookInput ? ", look off" : "")}{(me.performingEmote ? ", emoting" : "")}");
         foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => g.playerHeldBy == me && !me.ItemSlots.Contains(g)))
             Console.WriteLine($"carried: {Name(g)} pocketed {g.isPocketed}, visible {g.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled)}, " +
                               $"ship {g.isInShipRoom}, elevator {g.isInElevator}, factory {g.isInFactory}" +

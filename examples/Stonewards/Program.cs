@@ -1,6 +1,6 @@
 // The host's part for the Stonewards plugin: builds the stand-in scene, lets the BepInEx stand-in load
 // Backpack.Plugin from Backpack.Stonewards.dll, hosts a Mirror lobby on --host PORT (0: a free port, printed) or
-// joins one with --join PORT (--address ADDRESS, the loopback 127.0.0.1 unless given) and reads one command a line
+// joins one with --join PORT (--address ADDRESS, localhost unless given) and reads one command a line
 // from standard input (see Help). --data DIR holds the BepInEx config folder and Application.persistentDataPath. --no-mod runs without the
 // plugin (a player who lacks the mod); --hello VERSION makes the plugin's hello name VERSION (another build of the
 // mod); --clash adds another mod's message type whose network id equals the plugin's hello.
@@ -57,7 +57,7 @@ namespace Example
             }) { IsBackground = true }.Start();
             string join = Arg(args, "--join");
             _port = int.Parse(join ?? Arg(args, "--host") ?? "7777", CultureInfo.InvariantCulture);
-            _address = Arg(args, "--address") ?? "127.0.0.1";
+            _address = Arg(args, "--address") ?? "localhost";
             string data = Path.GetFullPath(Arg(args, "--data") ?? "run-data");
             Application.persistentDataPath = data;
             Paths.BepInExRootPath = Path.Combine(data, "BepInEx");

@@ -10,7 +10,6 @@ namespace Catedral
     /// </summary>
     internal static class Lang
     {
-        private static bool _seen;
         private static Locale _locale;
         private static bool _portuguese;
         private static int _version;
@@ -34,8 +33,7 @@ namespace Catedral
             // Antes da Localization ficar pronta não há idioma escolhido: vale o inglês.
             try { locale = LocalizationSettings.SelectedLocale; }
             catch (Exception) { }
-            if (_seen && ReferenceEquals(locale, _locale)) return;
-            _seen = true;
+            if (ReferenceEquals(locale, _locale)) return;
             _locale = locale;
             string code = locale != null ? locale.Identifier.Code : null;
             _portuguese = code != null && code.StartsWith("pt", StringComparison.OrdinalIgnoreCase);

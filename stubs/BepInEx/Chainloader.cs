@@ -28,17 +28,16 @@ namespace BepInEx.Bootstrap
             }
         }
 
-        internal static PluginInfo InfoOf(Type type, BepInPlugin meta, string location) => new PluginInfo
+        internal static PluginInfo InfoOf(Type type, BepInPlugin meta) => new PluginInfo
         {
             Metadata = meta,
             Dependencies = type.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToList(),
-            Location = location,
         };
 
         /// <summary>Lists a mod that is present without loading any code of it (e.g. the ModMenu or InputUtils GUID).</summary>
         public static PluginInfo AddPluginInfo(string guid, string name, string version)
         {
-            var info = new PluginInfo { Metadata = new BepInPlugin(guid, name, version), Location = "" };
+            var info = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
             PluginInfos[guid] = info;
             return info;
         }
@@ -56,7 +55,7 @@ namespace BepInEx.Bootstrap
                 if (t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
                 var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
                 if (meta == null) continue;
-                PluginInfos[meta.GUID] = InfoOf(t, meta, path);
+                PluginInfos[meta.GUID] = InfoOf(t, meta);
                 found.Add((t, meta));
             }
             var loaded = new List<BaseUnityPlugin>();

@@ -132,7 +132,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string section, string key), string> _orphans = new Dictionary<(string, string), string>();
         private readonly BepInPlugin _owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -142,7 +141,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -158,8 +156,8 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
                 _orphans.Remove((section, key));
             }
-            entry.Changed += _ => { if (SaveOnConfigSet) Save(); };
-            if (SaveOnConfigSet) Save();
+            entry.Changed += _ => Save();
+            Save();
             return entry;
         }
 

@@ -39,7 +39,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; } = new BepInDependency[0];
-        public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
@@ -59,14 +58,12 @@ namespace BepInEx
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException($"{GetType()} has no BepInPlugin attribute");
             if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info))
-                Chainloader.PluginInfos[meta.GUID] = info = Chainloader.InfoOf(GetType(), meta, GetType().Assembly.Location);
+                Chainloader.PluginInfos[meta.GUID] = info = Chainloader.InfoOf(GetType(), meta);
             info.Instance = this;
-            Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

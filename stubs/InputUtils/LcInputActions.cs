@@ -16,16 +16,14 @@ namespace LethalCompanyInputUtils.Api
 
     public abstract class LcInputActions
     {
-        public readonly InputActionMap Map;
-
         protected LcInputActions()
         {
-            Map = new InputActionMap(GetType().Name);
+            var map = new InputActionMap(GetType().Name);
             foreach (PropertyInfo p in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 var a = p.GetCustomAttribute<InputActionAttribute>();
                 if (a == null || p.PropertyType != typeof(InputAction)) continue;
-                p.SetValue(this, Map.AddAction(a.Name ?? p.Name, InputActionType.Button, a.KbmPath));
+                p.SetValue(this, map.AddAction(a.Name ?? p.Name, InputActionType.Button, a.KbmPath));
             }
         }
     }

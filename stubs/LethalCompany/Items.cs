@@ -20,10 +20,7 @@ public class AllItemsList : ScriptableObject
     public List<Item> itemsList = new List<Item>();
 }
 
-public class ScanNodeProperties : MonoBehaviour
-{
-    public string headerText, subText;
-}
+public class ScanNodeProperties : MonoBehaviour { }
 
 public class GrabbableObject : NetworkBehaviour
 {
@@ -53,8 +50,6 @@ public class GrabbableObject : NetworkBehaviour
     public void SetScrapValue(int setValueTo)
     {
         scrapValue = setValueTo;
-        var node = GetComponentInChildren<ScanNodeProperties>();
-        if (node != null) node.subText = "Value: $" + setValueTo;
     }
 
     public virtual void EquipItem()
@@ -84,8 +79,6 @@ public class GrabbableObject : NetworkBehaviour
     {
         isBeingUsed = !isBeingUsed;
     }
-
-    public virtual void ItemInteractLeftRight(bool right) { }
 }
 
 public class FlashlightItem : GrabbableObject

@@ -13,8 +13,8 @@ namespace GameNetcodeStuff
         public string playerUsername = "Player";
         public ulong playerClientId;
         public bool isPlayerControlled, isPlayerDead, isTypingChat, inTerminalMenu, disableLookInput;
-        public bool isGrabbingObjectAnimation, inSpecialInteractAnimation, activatingItem, performingEmote, IsInspectingItem;
-        public bool isInsideFactory, isInElevator, isInHangarShipRoom, isHoldingObject, twoHanded;
+        public bool isGrabbingObjectAnimation, inSpecialInteractAnimation, activatingItem, performingEmote;
+        public bool isInsideFactory, isInElevator, isInHangarShipRoom, twoHanded;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject ItemOnlySlot, currentlyHeldObjectServer;
         public FlashlightItem pocketedFlashlight;
@@ -25,7 +25,6 @@ namespace GameNetcodeStuff
         public Light helmetLight;
         public AudioSource itemAudio, movementAudio;
         public QuickMenuManager quickMenuManager;
-        public InputActionMap input;
         private int _grabDone;   // the frame the grab ends (in frames: the same length however long the game has run)
 
         /// <summary>This machine's player from now on; a joining client then asks the host who holds what.</summary>
@@ -42,17 +41,13 @@ namespace GameNetcodeStuff
         /// <summary>The local player's controls (the game's default bindings).</summary>
         public void BindInput()
         {
-            input = new InputActionMap("Player");
+            var input = new InputActionMap("Player");
             input.AddAction("Interact", InputActionType.Button, "<Keyboard>/e").performed += Interact_performed;
             input.AddAction("Discard", InputActionType.Button, "<Keyboard>/g").performed += Discard_performed;
             InputAction use = input.AddAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton");
             use.performed += ActivateItem_performed;
             use.canceled += ActivateItem_canceled;
-            input.AddAction("ItemSecondaryUse", InputActionType.Button, "<Keyboard>/q").performed += ItemSecondaryUse_performed;
-            input.AddAction("ItemTertiaryUse", InputActionType.Button, "<Keyboard>/r").performed += ItemTertiaryUse_performed;
-            input.AddAction("InspectItem", InputActionType.Button, "<Keyboard>/z").performed += InspectItem_performed;
             input.AddAction("Emote1", InputActionType.Button, "<Keyboard>/1").performed += Emote1_performed;
-            input.AddAction("Emote2", InputActionType.Button, "<Keyboard>/2").performed += Emote2_performed;
             input.AddAction("ScrollMouse", InputActionType.Button, "<Keyboard>/tab").performed += ScrollMouse_performed;
             input.Enable();
         }
@@ -112,7 +107,6 @@ namespace GameNetcodeStuff
             if (currentlyHeldObjectServer != null && currentlyHeldObjectServer != now && currentlyHeldObjectServer.playerHeldBy == this)
                 currentlyHeldObjectServer.PocketItem();
             currentlyHeldObjectServer = now;
-            isHoldingObject = now != null;
             twoHanded = now != null && now.itemProperties.twoHanded;
             if (now != null) now.EquipItem();
             var hud = HUDManager.Instance;
@@ -136,7 +130,7 @@ namespace GameNetcodeStuff
                 if (hud != null && IsOwner && i < hud.itemSlotIcons.Length) hud.itemSlotIcons[i].enabled = false;
             }
             if (ItemOnlySlot == itemToDrop) ItemOnlySlot = null;
-            if (currentlyHeldObjectServer == itemToDrop) { currentlyHeldObjectServer = null; isHoldingObject = twoHanded = false; }
+            if (currentlyHeldObjectServer == itemToDrop) { currentlyHeldObjectServer = null; twoHanded = false; }
             itemToDrop.parentObject = null;
             itemToDrop.transform.position = targetPosition;
             itemToDrop.transform.eulerAngles = targetRotation;
@@ -230,17 +224,12 @@ namespace GameNetcodeStuff
             activatingItem = false;
         }
 
+        // The item uses, inspecting and the second emote exist for the plugin's patches: no stand-in item has them.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ItemSecondaryUse_performed(InputAction.CallbackContext context)
-        {
-            if (!Busy && currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemInteractLeftRight(false);
-        }
+        public void ItemSecondaryUse_performed(InputAction.CallbackContext context) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ItemTertiaryUse_performed(InputAction.CallbackContext context)
-        {
-            if (!Busy && currentlyHeldObjectServer != null) currentlyHeldObjectServer.ItemInteractLeftRight(true);
-        }
+        public void ItemTertiaryUse_performed(InputAction.CallbackContext context) { }
 
         /// <summary>Next hand slot.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -250,21 +239,15 @@ namespace GameNetcodeStuff
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InspectItem_performed(InputAction.CallbackContext context)
-        {
-            if (!Busy && currentlyHeldObjectServer != null) IsInspectingItem = !IsInspectingItem;
-        }
+        public void InspectItem_performed(InputAction.CallbackContext context) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Emote1_performed(InputAction.CallbackContext context)
         {
-            if (!Busy && !isHoldingObject) performingEmote = true;
+            if (!Busy && currentlyHeldObjectServer == null) performingEmote = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Emote2_performed(InputAction.CallbackContext context)
-        {
-            if (!Busy && !isHoldingObject) performingEmote = true;
-        }
+        public void Emote2_performed(InputAction.CallbackContext context) { }
     }
 }

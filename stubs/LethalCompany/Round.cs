@@ -44,11 +44,9 @@ public class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance;
     public PlayerControllerB[] allPlayerScripts;
     public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
-    public bool isChallengeFile, shipHasLanded;
+    public bool isChallengeFile;
     public AllItemsList allItemsList;
     public Transform propsContainer;
-
-    private void Awake() { Instance = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnable() { Instance = this; }
@@ -103,7 +101,7 @@ public class StartOfRound : NetworkBehaviour
             g.EnablePhysics(false);
             if (slots[i] >= 0) pl.ItemSlots[slots[i]] = g;
             if (pocketed[i]) g.PocketItem();
-            else { pl.currentlyHeldObjectServer = g; pl.isHoldingObject = true; if (slots[i] >= 0) pl.currentItemSlot = slots[i]; }
+            else { pl.currentlyHeldObjectServer = g; if (slots[i] >= 0) pl.currentItemSlot = slots[i]; }
         }
         Debug.Log($"Got {ids.Length} held object(s) from the host");
     }
@@ -162,10 +160,10 @@ public class StartOfRound : NetworkBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnShipLandedMiscEvents() { shipHasLanded = true; }
+    public void OnShipLandedMiscEvents() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShipLeave() { shipHasLanded = false; }
+    public void ShipLeave() { }
 }
 
 public class RoundManager : NetworkBehaviour

@@ -115,7 +115,7 @@ public static class World
         var model = Child(go, "Model");
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name + " mesh", bounds = new Bounds(Vector3.zero, size) };
         model.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("HDRP/Lit")) { name = name } };
-        Child(go, "ScanNode").AddComponent<ScanNodeProperties>().headerText = name;
+        Child(go, "ScanNode").AddComponent<ScanNodeProperties>();
         if (g is FlashlightItem light)
         {
             light.flashlightBulb = Child(go, "Bulb").AddComponent<Light>();

@@ -78,8 +78,5 @@ namespace Mirror
             write?.Invoke(w);
             return new GameCallMessage { name = name, args = w.ToArray() };
         }
-
-        internal static Action<TConn, NetworkReader> Unpacker<TConn, T>(Action<TConn, T> handler) where T : struct, NetworkMessage
-            => (conn, reader) => handler(conn, reader.Read<T>());
     }
 }

@@ -17,7 +17,6 @@ namespace Mirror
         public static bool isHostClient { get; private set; }
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
-        public static Action OnConnectedEvent;
         public static Action OnDisconnectedEvent;
 
         internal static readonly Queue<byte[]> FromLocalServer = new Queue<byte[]>();
@@ -34,9 +33,7 @@ namespace Mirror
             RegisterMessageHandlers(false);
             try { _link = TcpLink.Connect(address, port); }
             catch (Exception e) { Debug.LogError($"[Mirror] cannot join {address}:{port}: {e.Message}"); return false; }
-            active = isConnected = true;
-            OnConnectedEvent?.Invoke();
-            ready = true;
+            active = isConnected = ready = true;
             Send(new ReadyMessage());
             return true;
         }
@@ -45,7 +42,6 @@ namespace Mirror
         {
             RegisterMessageHandlers(true);
             active = isConnected = ready = isHostClient = true;
-            OnConnectedEvent?.Invoke();
         }
 
         /// Leaves the host; on the host this stops the server too.

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Mirror
 {
-    public enum Visibility { Default, ForceHidden, ForceShown }
+    public enum Visibility { Default, ForceShown }
 
     public class NetworkIdentity : MonoBehaviour
     {
@@ -47,8 +47,6 @@ namespace Mirror
 
         /// Sends a game RPC to this client (NetworkClient.RegisterCall); write puts its arguments.
         public void SendCall(string name, Action<NetworkWriter> write) => Send(MessagePacking.Call(name, write));
-
-        public void Disconnect() => NetworkServer.Drop(this);
 
         public override string ToString() => "connection(" + connectionId + ")";
     }

@@ -16,7 +16,6 @@ namespace Mirror
         public static NetworkConnectionToClient localConnection { get; private set; }
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
-        public static Action<NetworkConnectionToClient> OnConnectedEvent;
         public static Action<NetworkConnectionToClient> OnDisconnectedEvent;
 
         internal static readonly Queue<byte[]> FromLocalClient = new Queue<byte[]>();
@@ -43,7 +42,6 @@ namespace Mirror
             localConnection = new NetworkConnectionToClient(0, null) { isReady = true };
             connections[0] = localConnection;
             NetworkClient.ConnectHost();
-            OnConnectedEvent?.Invoke(localConnection);
             return true;
         }
 
@@ -79,7 +77,7 @@ namespace Mirror
 
         public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true)
             where T : struct, NetworkMessage
-            => Handlers[NetworkMessageId<T>.Id] = MessagePacking.Unpacker(handler);
+            => Handlers[NetworkMessageId<T>.Id] = (conn, reader) => handler(conn, reader.Read<T>());
 
         /// Makes player the object of conn: conn.identity and the identity's connectionToClient.
         public static void AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
@@ -111,7 +109,7 @@ namespace Mirror
 
         private static void SendSpawn(NetworkConnectionToClient conn, NetworkIdentity identity)
         {
-            if (identity == null || identity.visibility == Visibility.ForceHidden) return;
+            if (identity == null) return;
             var t = identity.transform;
             conn.Send(new SpawnMessage { netId = identity.netId, assetId = identity.assetId, position = t.position, rotation = t.rotation });
         }
@@ -139,7 +137,6 @@ namespace Mirror
             {
                 var conn = new NetworkConnectionToClient(_nextConnectionId++, fresh);
                 connections[conn.connectionId] = conn;
-                OnConnectedEvent?.Invoke(conn);
             }
             for (int n = FromLocalClient.Count; n > 0 && active; n--) Dispatch(localConnection, FromLocalClient.Dequeue());
             Scratch.Clear();

@@ -9,9 +9,8 @@ namespace ModMenu
         /// <summary>One registered control: a choice, a button or a toggle.</summary>
         public sealed class Control
         {
-            public string Tab, Name, Kind, Tooltip;
+            public string Tab, Name, Kind;
             public string[] Options;
-            public bool HostOnly, InGameOnly;
             public Func<string> Disabled;
             public Func<string, string> Use;
             public Func<string> Value;
@@ -24,23 +23,21 @@ namespace ModMenu
         public static void Choice(string tab, string name, string[] options, Func<int, string> onChoose,
             bool hostOnly, bool inGameOnly, Func<string> disabled, string tooltip)
         {
-            Controls.Add(new Control { Tab = tab, Name = name, Kind = "choice", Options = options, HostOnly = hostOnly,
-                InGameOnly = inGameOnly, Disabled = disabled, Tooltip = tooltip, Use = arg => onChoose(int.Parse(arg)) });
+            Controls.Add(new Control { Tab = tab, Name = name, Kind = "choice", Options = options, Disabled = disabled,
+                Use = arg => onChoose(int.Parse(arg)) });
         }
 
         public static void Button(string tab, string name, Func<string> onClick,
             bool hostOnly, bool inGameOnly, Func<string> disabled, string tooltip)
         {
-            Controls.Add(new Control { Tab = tab, Name = name, Kind = "button", HostOnly = hostOnly,
-                InGameOnly = inGameOnly, Disabled = disabled, Tooltip = tooltip, Use = _ => onClick() });
+            Controls.Add(new Control { Tab = tab, Name = name, Kind = "button", Disabled = disabled, Use = _ => onClick() });
         }
 
         public static void Toggle(string tab, string name, Func<bool> get, Func<bool, string> set,
             bool hostOnly, bool inGameOnly, Func<string> disabled, string tooltip)
         {
-            Controls.Add(new Control { Tab = tab, Name = name, Kind = "toggle", HostOnly = hostOnly,
-                InGameOnly = inGameOnly, Disabled = disabled, Tooltip = tooltip, Value = () => get() ? "on" : "off",
-                Use = arg => set(arg == null ? !get() : arg == "on") });
+            Controls.Add(new Control { Tab = tab, Name = name, Kind = "toggle", Disabled = disabled,
+                Value = () => get() ? "on" : "off", Use = arg => set(arg == null ? !get() : arg == "on") });
         }
     }
 }

@@ -60,16 +60,12 @@ namespace Unity.Netcode
             bytes.CopyTo(Take(bytes.Length));
         }
 
-        public void WriteValueSafe(string s, bool oneByteChars = false)
+        public void WriteValueSafe(string s)
         {
             uint n = (uint)s.Length;
             WriteValueSafe(n);
-            var span = Take(s.Length * (oneByteChars ? 1 : 2));
-            for (int i = 0; i < s.Length; i++)
-            {
-                if (oneByteChars) span[i] = (byte)s[i];
-                else { span[2 * i] = (byte)s[i]; span[2 * i + 1] = (byte)(s[i] >> 8); }
-            }
+            var span = Take(s.Length * 2);
+            for (int i = 0; i < s.Length; i++) { span[2 * i] = (byte)s[i]; span[2 * i + 1] = (byte)(s[i] >> 8); }
         }
     }
 
@@ -117,14 +113,13 @@ namespace Unity.Netcode
             value = MemoryMarshal.Cast<byte, T>(Take(n * SizeOf<T>.Bytes)).ToArray();
         }
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        public void ReadValueSafe(out string s)
         {
             ReadValueSafe(out uint n);
             if (n > int.MaxValue / 2) throw new OverflowException("String length out of range");
-            var span = Take((int)n * (oneByteChars ? 1 : 2));
+            var span = Take((int)n * 2);
             var chars = new char[n];
-            for (int i = 0; i < chars.Length; i++)
-                chars[i] = oneByteChars ? (char)span[i] : (char)(span[2 * i] | span[2 * i + 1] << 8);
+            for (int i = 0; i < chars.Length; i++) chars[i] = (char)(span[2 * i] | span[2 * i + 1] << 8);
             s = new string(chars);
         }
     }

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced, ReliableFragmentedSequenced }
 
     public class NetworkManager : MonoBehaviour
     {
@@ -21,8 +21,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -36,9 +34,6 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        /// Raised by StartHost / StartClient once the messaging manager exists.
-        public event Action OnServerStarted;
-        public event Action OnClientStarted;
 
         private const byte Approve = 1, Named = 2, Kick = 3, SpawnObject = 4, DespawnObject = 5;
 
@@ -88,8 +83,6 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             IsConnectedClient = true;
             _clientIds.Add(ServerClientId);
-            OnServerStarted?.Invoke();
-            OnClientStarted?.Invoke();
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
@@ -101,14 +94,12 @@ namespace Unity.Netcode
             try { _server = TcpLink.Connect(address, port); }
             catch (Exception e) { Debug.LogError($"[Netcode] cannot join {address}:{port}: {e.Message}"); return false; }
             Begin(server: false);
-            OnClientStarted?.Invoke();
             return true;
         }
 
         private void Begin(bool server)
         {
             IsServer = server;
-            IsClient = true;
             IsListening = true;
             DisconnectReason = "";
             CustomMessagingManager = new CustomMessagingManager(this);
@@ -126,7 +117,7 @@ namespace Unity.Netcode
             _clientIds.Clear();
             _toSelf.Clear();
             _kicked.Clear();
-            IsServer = IsClient = IsListening = IsConnectedClient = false;
+            IsServer = IsListening = IsConnectedClient = false;
             LocalClientId = 0;
             CustomMessagingManager = null;
         }
@@ -143,8 +134,8 @@ namespace Unity.Netcode
             Drop(clientId, later: true);
         }
 
-        /// Takes in new players and handles every message that has arrived (also run by Update).
-        public void Pump()
+        /// Takes in new players and handles every message that has arrived (each frame).
+        private void Pump()
         {
             if (!IsListening) return;
             if (IsServer)
@@ -303,14 +294,6 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => _manager.SendNamed(messageName, clientId, messageStream.ToArray());
-
-        /// Host only: to every connected client, the host's own included.
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (!_manager.IsServer) return;
-            var payload = messageStream.ToArray();
-            foreach (ulong id in new List<ulong>(_manager.ConnectedClientsIds)) _manager.SendNamed(messageName, id, payload);
-        }
 
         internal void Invoke(string name, ulong sender, byte[] payload)
         {

@@ -51,8 +51,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
     }
 
@@ -62,10 +60,10 @@ namespace Unity.Netcode
 
         public NetworkObjectReference(NetworkObject networkObject) => NetworkObjectId = networkObject.NetworkObjectId;
 
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
             networkObject = null;
-            var nm = networkManager != null ? networkManager : NetworkManager.Singleton;
+            var nm = NetworkManager.Singleton;
             return nm != null && nm.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
         }
 

@@ -47,7 +47,6 @@ public class EmoteWheel : MonoBehaviour
     /// <summary>The emotes the player equipped, clockwise from the top.</summary>
     public readonly List<EmoteData> equippedEmotes = new List<EmoteData>();
     public bool IsOpen { get; private set; }
-    public string LastPlayedEmote;
 
     private void Awake()
     {
@@ -121,8 +120,7 @@ public class EmoteWheel : MonoBehaviour
     public void PlaySelectedEmote()
     {
         if (_selectedEmote == null) return;
-        LastPlayedEmote = _selectedEmote.Data.emoteID;
-        Debug.Log("Emote: " + LastPlayedEmote);
+        Debug.Log("Emote: " + _selectedEmote.Data.emoteID);
         _selectedEmote = null;
     }
 }

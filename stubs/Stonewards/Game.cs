@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum GameSceneType { MainMenu, Lobby, Level }
+public enum GameSceneType { Lobby, Level }
 
 public class GameManager : MonoBehaviour
 {
@@ -40,7 +40,6 @@ public class LevelManager : MonoBehaviour
     public static LevelManager Instance;
 
     private void Awake() => Instance = this;
-    private void OnDestroy() { if (Instance == this) Instance = null; }
 }
 
 public static class GameEvents

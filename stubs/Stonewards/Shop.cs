@@ -21,15 +21,12 @@ namespace MyBox
 
 namespace Ixvano
 {
-    public enum UnlockableCategory { Weapons, Upgrades, Cosmetics }
+    public enum UnlockableCategory { Upgrades }
 
     public interface IUnlockable
     {
         string ID { get; }
         bool Unlockable { get; }
-        UnlockableCategory Category { get; }
-        Sprite Icon { get; }
-        int MetaCurrencyCost { get; }
         string GetLocalizedTitle();
         string GetLocalizedDescription();
     }
@@ -57,9 +54,6 @@ namespace Ixvano
         public int BasePrice, PriceStep;
         public int MaxLevel { get; set; } = 5;
         public bool Unlockable => true;
-        public UnlockableCategory Category => UnlockableCategory.Upgrades;
-        public Sprite Icon => null;
-        public int MetaCurrencyCost => GetMetaCurrencyCost(UnlockableManager.Instance.GetUpgradableLevel(this) + 1);
         public int GetMetaCurrencyCost(int nextLevel) => BasePrice + PriceStep * (nextLevel - 1);
         public string GetLocalizedTitle() => Title;
         public string GetLocalizedDescription() => Description;
@@ -187,14 +181,12 @@ namespace Ixvano
 
     public class SaveBackupManager
     {
-        public enum BackupReason { Normal, Manual, BeforeUpdate }
+        public enum BackupReason { Normal }
     }
 
     /// <summary>The game's meta save (gold and upgrade levels) in a text file under the persistent data folder.</summary>
     public class SaveManager : MyBox.Singleton<SaveManager>
     {
-        public int Saves;
-
         public bool TrySave(SaveBackupManager.BackupReason _Reason)
         {
             try
@@ -205,7 +197,6 @@ namespace Ixvano
                     foreach (var d in UnlockableManager.Instance.upgradableDatas) sb.Append(d.ID).Append('=').Append(d.Level).Append('\n');
                 Directory.CreateDirectory(Application.persistentDataPath);
                 File.WriteAllText(Path.Combine(Application.persistentDataPath, "save.txt"), sb.ToString());
-                Saves++;
                 Debug.Log("Game saved (" + _Reason + ").");
                 return true;
             }

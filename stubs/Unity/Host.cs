@@ -26,14 +26,12 @@ namespace UnityEngine
         public AudioSource Source;
         public string Clip;
         public float Volume;
-        public int Frame;
         public override string ToString() => $"{Clip} on {(Source != null ? Source.name : "?")} at {Volume:0.##}";
     }
 
     /// <summary>A visible UGUI text with its rect on the screen (pixels, y up as Unity's screen space).</summary>
     public sealed class ScreenText
     {
-        public Component Component;
         public string Text;
         public Rect Rect;
         public override string ToString() => $"{Rect} {Text}";
@@ -51,8 +49,6 @@ namespace UnityEngine
         public const int FramesPerSecond = 60;
         /// <summary>Raised each frame after input and before Start/Update (the netcode stand-ins pump their sockets here).</summary>
         public static event Action BeforeUpdate;
-        /// <summary>Raised at the end of each frame, after destruction.</summary>
-        public static event Action AfterFrame;
         /// <summary>What IMGUI drew in the last Repaint.</summary>
         public static readonly List<GuiDraw> Drawn = new List<GuiDraw>();
         /// <summary>Every clip played through AudioSource.PlayOneShot/Play, oldest first (the host may clear it).</summary>
@@ -81,7 +77,6 @@ namespace UnityEngine
             foreach ((Object o, float at) in _doomed.ToArray())
                 if (at <= Time.time) { _doomed.RemoveAll(d => ReferenceEquals(d.obj, o)); if (!o._destroyed) DestroyNow(o); }
             InputState.EndFrame();
-            AfterFrame?.Invoke();
         }
 
         private static List<Behaviour> Live()
@@ -92,13 +87,6 @@ namespace UnityEngine
                     foreach (Component c in go._components.ToArray())
                         if (c is Behaviour b && b._awoken && !b._destroyed) list.Add(b);
             return list;
-        }
-
-        /// <summary>The scene changes: every root object not marked DontDestroyOnLoad is destroyed now.</summary>
-        public static void LoadScene()
-        {
-            foreach (GameObject go in Objects.ToArray())
-                if (!go._destroyed && go.transform._parent == null && !go._dontDestroy) DestroyNow(go);
         }
 
         /// <summary>Every live GameObject, in creation order.</summary>
@@ -237,8 +225,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Record(GuiDraw d) { if (GUI.Painting) Drawn.Add(d); }
-
         // ---- input (the player's hands) ----
 
         /// <summary>Presses or releases a key on the keyboard (legacy Input and the Input System alike); IMGUI gets KeyDown/KeyUp.</summary>
@@ -247,12 +233,10 @@ namespace UnityEngine
         public static void MouseMove(Vector2 screen) => InputState.MoveMouse(screen);
         /// <summary>Presses or releases a mouse button (0 left, 1 right, 2 middle) where the mouse is.</summary>
         public static void MouseButton(int button, bool down) => InputState.SetButton(button, down);
-        /// <summary>Turns the scroll wheel by one frame's delta.</summary>
-        public static void Scroll(float delta) => InputState.ScrollBy(delta);
 
         // ---- reading the screen ----
 
-        /// <summary>Each visible UGUI text (Text or TMP_Text under an enabled Canvas) with its screen rect, top of the screen first.</summary>
+        /// <summary>Each visible UGUI text (TMP_Text under an enabled Canvas) with its screen rect, top of the screen first.</summary>
         public static List<ScreenText> Texts()
         {
             var list = new List<ScreenText>();
@@ -263,7 +247,7 @@ namespace UnityEngine
                 if (c == null || !c.enabled) continue;
                 // Fully transparent text is not visible.
                 if (g.color.a <= 0.001f) continue;
-                list.Add(new ScreenText { Component = g, Text = t.Shown, Rect = RectTransformUtility.ScreenRect(g.rectTransform) });
+                list.Add(new ScreenText { Text = t.Shown, Rect = RectTransformUtility.ScreenRect(g.rectTransform) });
             }
             return list.OrderByDescending(s => s.Rect.yMax).ThenBy(s => s.Rect.xMin).ToList();
         }

@@ -8,12 +8,12 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
-    public enum FocusType { Keyboard = 1, Passive = 2 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4 }
+    public enum FocusType { Passive = 2 }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, LowerRight }
+    public enum FontStyle { Normal }
     public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
 
     public class Event
     {
@@ -21,18 +21,10 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public Vector2 delta { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
         public Vector2 mousePosition
         {
             get => GUI.matrix.inverse.MultiplyPoint3x4(_raw);
@@ -43,7 +35,7 @@ namespace UnityEngine
         // While another control holds the mouse (or the keyboard), its events read as Ignore for this one.
         public EventType GetTypeForControl(int controlID)
         {
-            if ((isMouse || isScrollWheel) && GUIUtility.hotControl != 0 && GUIUtility.hotControl != controlID) return EventType.Ignore;
+            if (isMouse && GUIUtility.hotControl != 0 && GUIUtility.hotControl != controlID) return EventType.Ignore;
             if (isKey && GUIUtility.keyboardControl != 0 && GUIUtility.keyboardControl != controlID) return EventType.Ignore;
             return type;
         }
@@ -52,8 +44,6 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public Font() { Host.Assets.Add(this); }
-        public Font(string name) : this() { this.name = name; }
         public int fontSize { get; set; } = 16;
     }
 
@@ -64,8 +54,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect r) => new Rect(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-        public Rect Remove(Rect r) => new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
     }
 
     public class GUIStyleState
@@ -80,14 +68,8 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new GUIContent("");
         public string text { get; set; }
-        public Texture image { get; set; }
-        public string tooltip { get; set; }
         public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; text = ""; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
     }
 
     public class GUIStyle
@@ -118,7 +100,6 @@ namespace UnityEngine
         public GUIStyleState onActive { get; set; } = new GUIStyleState();
         public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public float lineHeight => Size * 1.2f;
-        public static GUIStyle none => new GUIStyle();
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -132,7 +113,6 @@ namespace UnityEngine
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
         }
         private static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
-        public static implicit operator GUIStyle(string name) => new GUIStyle { name = name };
 
         internal float Size => fontSize > 0 ? fontSize : font != null ? font.fontSize : 13;
         internal string Visible(string text) => richText ? GUI.StripTags(text) : text ?? "";
@@ -144,7 +124,6 @@ namespace UnityEngine
             float w = 0;
             foreach (string l in lines) w = Math.Max(w, l.Length * Advance);
             float h = lines.Length * lineHeight;
-            if (content?.image != null) { w += content.image.width; h = Math.Max(h, content.image.height); }
             return new Vector2(fixedWidth > 0 ? fixedWidth : w + padding.horizontal, fixedHeight > 0 ? fixedHeight : h + padding.vertical);
         }
 
@@ -170,14 +149,11 @@ namespace UnityEngine
             GUIStyleState s = isActive ? active : isHover ? hover : normal;
             GUI.Paint("Box", position, content?.text, (s.background != null ? s.background : normal.background)?.name, GUI.color * GUI.backgroundColor);
         }
-        public void Draw(Rect position, GUIContent content, int controlID) => Draw(position, content, false, GUIUtility.hotControl == controlID, false, false);
-        public void Draw(Rect position, GUIContent content, int controlID, bool on) => Draw(position, content, controlID);
         public override string ToString() => $"GUIStyle '{name}'";
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), normal = { textColor = new Color(0.8f, 0.8f, 0.8f) } };
     }
@@ -187,9 +163,6 @@ namespace UnityEngine
         internal static int NextId;
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
-        public static int GetControlID(FocusType focus) => ++NextId;
-        public static int GetControlID(int hint, FocusType focus) => ++NextId;
-        public static int GetControlID(FocusType focus, Rect position) => ++NextId;
         public static int GetControlID(int hint, FocusType focus, Rect position) => ++NextId;
     }
 
@@ -202,10 +175,7 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get => _skin ??= new GUISkin(); set => _skin = value; }
 
@@ -216,7 +186,6 @@ namespace UnityEngine
         internal static void Begin(Behaviour b)
         {
             color = backgroundColor = contentColor = Color.white;
-            enabled = true;
             matrix = Matrix4x4.identity;
             depth = DepthOf(b);
             GUIUtility.NextId = 0;
@@ -228,33 +197,23 @@ namespace UnityEngine
         {
             if (!Painting) return;
             Vector3 a = matrix.MultiplyPoint3x4(new Vector3(r.xMin, r.yMin, 0)), b = matrix.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0));
-            Host.Record(new GuiDraw { Kind = kind, Rect = Rect.MinMaxRect(a.x, a.y, b.x, b.y), Text = string.IsNullOrEmpty(text) ? null : StripTags(text), Texture = texture, Color = c });
+            Host.Drawn.Add(new GuiDraw { Kind = kind, Rect = Rect.MinMaxRect(a.x, a.y, b.x, b.y), Text = string.IsNullOrEmpty(text) ? null : StripTags(text), Texture = texture, Color = c });
         }
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
-            if (content?.image != null) Paint("Texture", position, null, content.image.name, color);
             if (!string.IsNullOrEmpty(content?.text)) Paint("Label", position, content.text, null, color * contentColor * style.normal.textColor);
         }
-        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image));
 
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
         public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
         public static void Box(Rect position, GUIContent content, GUIStyle style) =>
             Paint("Box", position, content?.text, style.normal.background?.name, color * backgroundColor);
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) =>
             Paint("Texture", position, null, image != null ? image.name : null, color);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color tint, float borderWidth, float borderRadius) =>
-            Paint("Texture", position, null, image != null ? image.name : null, tint);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) =>
             Paint("Texture", position, null, image != null ? image.name : null, color);
     }

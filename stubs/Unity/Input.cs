@@ -99,7 +99,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => GetKey(key) && !InputState.PrevKeys.Contains(key);
         public static bool GetMouseButton(int button) => InputState.Buttons[button];
         public static bool GetMouseButtonUp(int button) => !InputState.Buttons[button] && InputState.PrevButtons[button];
-        public static Vector3 mousePosition => InputState.Mouse;
     }
 
     // The devices' state as the host set it.
@@ -128,8 +127,7 @@ namespace UnityEngine
             if (down ? !Keys.Add(k) : !Keys.Remove(k)) return;
             Key key = ToKey(k);
             if (key != Key.None) Keyboard.current[key]._value = down ? 1f : 0f;
-            char ch = k >= KeyCode.A && k <= KeyCode.Z ? (char)('a' + (k - KeyCode.A)) : k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 ? (char)('0' + (k - KeyCode.Alpha0)) : k == KeyCode.Space ? ' ' : '\0';
-            Host.GuiQueue.Add(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = k, character = ch, _raw = GuiMouse, modifiers = Modifiers });
+            Host.GuiQueue.Add(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, _raw = GuiMouse, modifiers = Modifiers });
         }
 
         internal static void SetButton(int b, bool down)
@@ -137,22 +135,16 @@ namespace UnityEngine
             if (Buttons[b] == down) return;
             Buttons[b] = down;
             InputSystem.Mouse.current.Button(b)._value = down ? 1f : 0f;
-            Host.GuiQueue.Add(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = b, clickCount = 1, _raw = GuiMouse, modifiers = Modifiers });
+            Host.GuiQueue.Add(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = b, _raw = GuiMouse, modifiers = Modifiers });
         }
 
         internal static void MoveMouse(Vector2 to)
         {
-            Vector2 d = to - Mouse;
             Mouse = to;
             InputSystem.Mouse.current.position._value = to;
             bool drag = Buttons.Any(x => x);
             Host.GuiQueue.Add(new Event { type = drag ? EventType.MouseDrag : EventType.MouseMove, button = Array.IndexOf(Buttons, true) is int i && i >= 0 ? i : 0,
-                delta = new Vector2(d.x, -d.y), _raw = GuiMouse, modifiers = Modifiers });
-        }
-
-        internal static void ScrollBy(float delta)
-        {
-            Host.GuiQueue.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, -delta), _raw = GuiMouse, modifiers = Modifiers });
+                _raw = GuiMouse, modifiers = Modifiers });
         }
 
         internal static void BeginFrame() => InputAction.FireAll();
@@ -294,7 +286,7 @@ namespace UnityEngine.InputSystem
                 if (k == Key.None) continue;
                 string n = k.ToString();
                 n = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
-                _keys[k] = Add(new KeyControl { keyCode = k }, n);
+                _keys[k] = Add(new KeyControl(), n);
             }
         }
 
@@ -331,30 +323,25 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionType { Value, Button }
 
     public sealed class InputAction
     {
         private static readonly List<InputAction> Enabled = new List<InputAction>();
         private readonly List<string> _paths = new List<string>();
         private bool _down;
-        private int _pressedFrame = -1, _releasedFrame = -1;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null, string interactions = null,
             string processors = null, string expectedControlType = null)
         {
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) AddBinding(binding);
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
 
-        public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
 
@@ -377,10 +364,6 @@ namespace UnityEngine.InputSystem
             Enabled.Remove(this);
         }
 
-        public bool IsPressed() => enabled && Pressed();
-        public bool WasPressedThisFrame() => enabled && _pressedFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => enabled && _releasedFrame == Time.frameCount;
-
         public TValue ReadValue<TValue>() where TValue : struct
         {
             if (!enabled) return default;
@@ -389,7 +372,7 @@ namespace UnityEngine.InputSystem
             return default;
         }
 
-        // Runs at the start of each frame: buttons that went down are started and performed, ones that came up are canceled.
+        // Runs at the start of each frame: buttons that went down are performed, ones that came up are canceled.
         internal static void FireAll()
         {
             foreach (InputAction a in Enabled.ToArray())
@@ -397,43 +380,24 @@ namespace UnityEngine.InputSystem
                 bool down = a.Pressed();
                 if (!a.enabled || down == a._down) continue;
                 a._down = down;
-                if (down)
-                {
-                    a._pressedFrame = Time.frameCount;
-                    a.Raise(a.started, InputActionPhase.Started);
-                    a.Raise(a.performed, InputActionPhase.Performed);
-                }
-                else
-                {
-                    a._releasedFrame = Time.frameCount;
-                    a.Raise(a.canceled, InputActionPhase.Canceled);
-                }
+                Raise(down ? a.performed : a.canceled);
             }
         }
 
-        private void Raise(Action<CallbackContext> handlers, InputActionPhase p)
+        private static void Raise(Action<CallbackContext> handlers)
         {
             if (handlers == null) return;
             foreach (Action<CallbackContext> h in handlers.GetInvocationList())
             {
-                try { h(new CallbackContext(this, p)); }
+                try { h(new CallbackContext()); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
 
         public override string ToString() => actionMap != null ? $"{actionMap.name}/{name}" : name;
 
-        public struct CallbackContext
-        {
-            internal CallbackContext(InputAction action, InputActionPhase phase) { this.action = action; this.phase = phase; }
-            public InputAction action { get; }
-            public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => action != null ? action.ReadValue<TValue>() : default;
-            public bool ReadValueAsButton() => phase != InputActionPhase.Canceled && action != null && action.Pressed();
-        }
+        // No handler reads anything from it.
+        public struct CallbackContext { }
     }
 
     public sealed class InputActionMap
@@ -441,7 +405,6 @@ namespace UnityEngine.InputSystem
         private readonly List<InputAction> _actions = new List<InputAction>();
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public IReadOnlyList<InputAction> actions => _actions;
 
         public InputAction AddAction(string name, InputActionType type = default, string binding = null, string interactions = null,
             string processors = null, string groups = null, string expectedControlLayout = null)
@@ -452,7 +415,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() { foreach (InputAction a in _actions) a.Enable(); }
-        public void Disable() { foreach (InputAction a in _actions) a.Disable(); }
     }
 }
 
@@ -470,10 +432,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasReleasedThisFrame => _value <= 0.5f && _prev > 0.5f;
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control : InputControl<Vector2>
     {

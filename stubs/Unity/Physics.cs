@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Collider : Component
     {
@@ -25,10 +25,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -52,7 +49,7 @@ namespace UnityEngine
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
                 if (c.bounds.IntersectRay(ray, out float d) && d <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d), normal = -ray.direction });
+                    hits.Add(new RaycastHit { collider = c, distance = d });
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
@@ -83,23 +80,16 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
         public bool isPlaying { get; private set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        private void Record(AudioClip c, float v)
+        public void PlayOneShot(AudioClip c, float volumeScale)
         {
-            if (c == null) return;
-            Host.Played.Add(new PlayedSound { Source = this, Clip = c.name, Volume = v * volume, Frame = Time.frameCount });
+            if (isActiveAndEnabled && c != null) Host.Played.Add(new PlayedSound { Source = this, Clip = c.name, Volume = volumeScale * volume });
         }
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
-        public void PlayOneShot(AudioClip c, float volumeScale) { if (isActiveAndEnabled) Record(c, volumeScale); }
-        public void Play() { if (isActiveAndEnabled && clip != null) { isPlaying = true; Record(clip, 1f); } }
-        public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
     }
 
 }

@@ -7,14 +7,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum SpriteMeshType { FullRect }
 
     public class Texture : Object
     {
@@ -27,17 +26,15 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private static Texture2D _white, _black;
+        private static Texture2D _white;
         private Color32[] _pixels;
         private bool _readable = true;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             _pixels = new Color32[width * height];
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public static Texture2D whiteTexture => _white != null ? _white : _white = Solid("UnityWhite", Color.white);
         private static Texture2D Solid(string n, Color c) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(new[] { c, c, c, c, c, c, c, c, c, c, c, c, c, c, c, c }); return t; }
@@ -46,20 +43,13 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { Check(); for (int i = 0; i < _pixels.Length && i < colors.Length; i++) _pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) { Check(); Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length)); }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) _readable = false; }
     }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        private bool _created;
-        public bool Create() { _created = true; return true; }
-        public void Release() { _created = false; }
-        public static RenderTexture active { get; set; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public bool Create() => true;
     }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
@@ -69,13 +59,10 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            var s = new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            var s = new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
             Host.Assets.Add(s);
             return s;
         }
@@ -95,16 +82,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; Host.Assets.Add(this); }
-        public Material(Material source) : this(source.shader) { name = source.name; color = source.color; }
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
+        public Material(Shader shader) { Host.Assets.Add(this); }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -113,7 +96,6 @@ namespace UnityEngine
         public Material[] sharedMaterials { get; set; } = new Material[0];
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
         // World-space box around the mesh's local bounds, or a point at the object when it has none.
         public Bounds bounds
@@ -150,15 +132,12 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
     }
 
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public LightShadows shadows { get; set; }
-        public Color color { get; set; } = Color.white;
-        public int cullingMask { get; set; } = -1;
     }
 
     public class Animator : Behaviour { }
@@ -166,22 +145,18 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public class VolumeParameter<T>
     {
-        public bool overrideState;
-        protected T m_Value;
-        public VolumeParameter() { }
-        public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
-        public virtual T value { get => m_Value; set => m_Value = value; }
-        public void Override(T x) { overrideState = true; value = x; }
+        public VolumeParameter(T value) { this.value = value; }
+        public T value { get; set; }
+        public void Override(T x) => value = x;
     }
-    public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
+    public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value) : base(value) { } }
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
     }
 
     public class VolumeProfile : ScriptableObject
@@ -193,19 +168,12 @@ namespace UnityEngine.Rendering
             components.Add(c);
             return c;
         }
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = (T)components.Find(c => c is T);
-            return component != null;
-        }
-        public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
     }
 
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
         public float priority;
-        public float weight = 1f;
         public VolumeProfile sharedProfile;
         public VolumeProfile profile { get => sharedProfile ??= ScriptableObject.CreateInstance<VolumeProfile>(); set => sharedProfile = value; }
     }
@@ -213,10 +181,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum LightUnit { Candela, Lumen, Lux, Nits, Ev100 }
-    public enum ExposureMode { Fixed = 0, Automatic = 1, UsePhysicalCamera = 3 }
+    public enum LightUnit { Lumen = 1 }
+    public enum ExposureMode { Fixed = 0 }
 
-    public sealed class ExposureModeParameter : VolumeParameter<ExposureMode> { public ExposureModeParameter(ExposureMode value, bool overrideState = false) : base(value, overrideState) { } }
+    public sealed class ExposureModeParameter : VolumeParameter<ExposureMode> { public ExposureModeParameter(ExposureMode value) : base(value) { } }
 
     public sealed class Exposure : VolumeComponent
     {
@@ -226,17 +194,14 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalLightData : MonoBehaviour
     {
-        public float intensity { get; set; }
-        public LightUnit lightUnit { get; set; } = LightUnit.Lumen;
         public float range { get; set; } = 10f;
         public bool affectsVolumetric { get; set; } = true;
-        public void SetIntensity(float value, LightUnit unit) { intensity = value; lightUnit = unit; }
-        public void SetIntensity(float value) => intensity = value;
+        public void SetIntensity(float value, LightUnit unit) { }
     }
 
     public class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky, Color, None }
+        public enum ClearColorMode { Sky, Color }
         public ClearColorMode clearColorMode = ClearColorMode.Sky;
         public Color backgroundColorHDR = new Color(0.025f, 0.07f, 0.19f, 0f);
         public LayerMask volumeLayerMask = -1;

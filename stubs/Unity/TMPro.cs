@@ -2,23 +2,14 @@
 // TMP_Settings. Text is laid out with a fixed advance of half the font size per character and 1.2 em lines, enough
 // for preferred sizes and text bounds; rich-text tags are not counted.
 using System;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
-    }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextAlignmentOptions { TopLeft = 257, TopRight = 260, Center = 514, MidlineLeft = 4097 }
 
     public class TMP_Asset : ScriptableObject { }
 
@@ -36,20 +27,14 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public int characterCount;
-        public int spaceCount;
-        public int wordCount;
-        public int lineCount;
     }
 
     public abstract class TMP_Text : MaskableGraphic, IHasText
     {
-        private static readonly Regex Tags = new Regex("<[^<>]*>");
         protected string m_text = "";
         private readonly TMP_TextInfo _info = new TMP_TextInfo();
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
@@ -57,11 +42,10 @@ namespace TMPro
         public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public float lineSpacing { get; set; }
         public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
 
         // The text as shown: tags stripped when rich text is on.
-        private string Plain => richText ? Tags.Replace(m_text ?? "", "") : m_text ?? "";
+        private string Plain => richText ? GUI.StripTags(m_text) : m_text ?? "";
         string IHasText.Shown => Plain;
         private float Advance => fontSize * 0.5f;
         private float LineHeight => fontSize * 1.2f;
@@ -79,18 +63,12 @@ namespace TMPro
 
         public float preferredWidth { get { float w = 0; foreach (string l in Plain.Split('\n')) w = Math.Max(w, l.Length * Advance); return w; } }
         public float preferredHeight => Lines(rectTransform != null ? rectTransform.rect.width : 0).Length * LineHeight;
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(string t) { string old = m_text; m_text = t; Vector2 v = GetPreferredValues(); m_text = old; return v; }
 
         public TMP_TextInfo textInfo
         {
             get
             {
-                string p = Plain;
-                _info.characterCount = p.Length;
-                _info.spaceCount = p.Split(' ').Length - 1;
-                _info.wordCount = p.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
-                _info.lineCount = p.Length == 0 ? 0 : Lines(rectTransform.rect.width).Length;
+                _info.characterCount = Plain.Length;
                 return _info;
             }
         }
@@ -111,10 +89,8 @@ namespace TMPro
                 return new Bounds(new Vector3(x + w / 2f, y + h / 2f, 0f), new Vector3(w, h, 0f));
             }
         }
-        public Bounds bounds => textBounds;
 
         public void ForceMeshUpdate() { }
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing = false) { }
         public override string ToString() => $"{name}: {m_text}";
     }
 

@@ -1,15 +1,12 @@
 // Stand-in for UnityEngine UI (RectTransform, Canvas, RectTransformUtility) and UnityEngine.UI (Graphic, Image,
-// RawImage, Text, Outline, CanvasScaler). The rect maths is Unity's: a rect's size is its parent's size
+// RawImage, Outline, CanvasScaler). The rect maths is Unity's: a rect's size is its parent's size
 // times (anchorMax - anchorMin) plus sizeDelta; its pivot sits at anchoredPosition from the anchor point. A root
 // overlay canvas covers the screen at the CanvasScaler's scale, so world space is screen pixels.
-using System;
-using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public sealed class RectTransform : Transform
     {
@@ -102,7 +99,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
 
@@ -149,8 +145,6 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual Texture mainTexture => null;
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -159,9 +153,9 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginVertical { Bottom, Top }
+        public enum Type { Simple, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial360 }
+        public enum OriginVertical { Bottom }
 
         private float _fill = 1f;
         public Sprite sprite { get; set; }
@@ -170,30 +164,12 @@ namespace UnityEngine.UI
         public int fillOrigin { get; set; }
         public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         public bool preserveAspect { get; set; }
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
-        public override Texture mainTexture => texture;
-    }
-
-    public class Text : MaskableGraphic, IHasText
-    {
-        private static readonly Regex Tags = new Regex("<[^<>]*>");
-        public virtual string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
-        private string Plain => supportRichText ? Tags.Replace(text ?? "", "") : text ?? "";
-        public float preferredWidth { get { float w = 0; foreach (string l in Plain.Split('\n')) w = Math.Max(w, l.Length * fontSize * 0.5f); return w; } }
-        public float preferredHeight => Plain.Split('\n').Length * fontSize * 1.2f * lineSpacing;
-        string IHasText.Shown => Plain;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour { }
@@ -210,7 +186,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
 
         public ScaleMode uiScaleMode { get; set; }

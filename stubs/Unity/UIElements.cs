@@ -11,16 +11,13 @@ namespace UnityEngine.UIElements
 
     public struct Background
     {
-        public Texture2D texture;
         public Sprite sprite;
     }
 
     public struct StyleBackground
     {
         public Background value;
-        public StyleBackground(Texture2D v) { value = new Background { texture = v }; }
         public StyleBackground(Sprite v) { value = new Background { sprite = v }; }
-        public StyleBackground(Background v) { value = v; }
     }
 
     public interface IStyle
@@ -37,7 +34,6 @@ namespace UnityEngine.UIElements
             public StyleBackground backgroundImage { get; set; }
         }
 
-        public string name { get; set; }
         public IStyle style { get; } = new InlineStyle();
     }
 
