@@ -118,11 +118,12 @@ namespace Backpack
                 if (Pending.Count == 0) return;
                 float now = Time.realtimeSinceStartup;
                 // Expired ids are gathered first and removed afterwards, because the dictionary
-                // cannot be changed while it is being enumerated.
+                // cannot be changed while it is being enumerated. The loop runs over a copy, since
+                // Missing can refill Scratch through ModdedClients.
                 Scratch.Clear();
                 foreach (var kv in Pending)
                     if (now - kv.Value > Plugin.HelloTimeout.Value) Scratch.Add(kv.Key);
-                foreach (ulong cid in Scratch)
+                foreach (ulong cid in Scratch.ToArray())
                 {
                     Pending.Remove(cid);
                     // A client that left before the timeout is dropped quietly rather than

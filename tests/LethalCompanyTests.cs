@@ -347,22 +347,23 @@ namespace Backpack.Tests
         }
 
         [Fact]
-        public void Under_Warn_another_version_locks_the_pack_for_everyone()
+        public void Under_Warn_a_silent_joiner_or_another_version_locks_the_pack_for_everyone()
         {
-            using var lobby = new Lobby("config MissingMod Warn");
+            using var lobby = new Lobby("config MissingMod Warn\nconfig HelloSeconds 5");
             var a = lobby.Join("a");
             a.WaitFor("Backpack: the host has Backpack 0.1.0");
             Do(a, "config VerboseLog true");
             var b = lobby.Join("b", "--no-mod");
-            b.WaitFor("Player2 joined the ship");
+            lobby.Host.WaitFor("[Tip] Backpack locked: A player joined without Backpack 0.1 (sent no hello in 5 s).");
+            a.WaitFor("Backpack: full state, tier 0, locked True");
             b.Send("hello 0.1.7");
             lobby.Host.WaitFor("Backpack: client 2 said hello (0.1.7)");   // only major.minor counts
             b.Send("hello 0.2.0");
             lobby.Host.WaitFor("[Tip] Backpack locked: A player joined without Backpack 0.1 (has Backpack 0.2.0, the host 0.1.0).");
-            a.WaitFor("Backpack: full state, tier 0, locked True");
             string o = Do(a, "type buy backpack\nleave\nkey b\nscreen");
             Assert.Contains("terminal: Backpack is locked for this lobby.", o);
             Assert.Contains("Backpack locked for this lobby", o.Substring(o.IndexOf("--- screen ---")));
+            Assert.DoesNotContain("Exception", Do(lobby.Host, "pack") + lobby.Host.Output);
         }
 
         [Fact]
