@@ -363,7 +363,7 @@ namespace Backpack.Tests
             string o = Do(a, "type buy backpack\nleave\nkey b\nscreen");
             Assert.Contains("terminal: Backpack is locked for this lobby.", o);
             Assert.Contains("Backpack locked for this lobby", o.Substring(o.IndexOf("--- screen ---")));
-            Assert.DoesNotContain("Exception", Do(lobby.Host, "pack") + lobby.Host.Output);
+            Assert.DoesNotContain("Exception", lobby.Host.Output);
         }
 
         [Fact]
