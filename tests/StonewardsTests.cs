@@ -111,7 +111,10 @@ namespace Backpack.Tests
             var o = Run(run, Enter + Stow(2) + Stow(3) + Stow(6) + OpenWindow
                 + $"mouse {x0} {y0}\nwait 0.1\n" + Click(x0 + 25, y0 - 25) + "screen\n" + Click(847, 637)
                 + $"mouse {x0} {y0}\npress left ctrl\nrelease left\nwait 0.3\nscreen\n"
-                + Click(762, 361) + Click(1129, 788) + "screen\n" + Click(1073, 663) + "api list\nquit\n");
+                + Click(762, 361) + Click(1129, 788) + "screen\n" + Click(1073, 663) + "api list\n"
+                // The same slot and count holding another item: the confirm names the new one.
+                + Drag(Inv(5), (x0, y0)) + $"mouse {x0} {y0}\nwait 0.1\n" + Click(x0 + 25, y0 - 25) + Click(1073, 637)
+                + "inv add CROWN_GOLD 1\n" + Drag(Inv(2), (x0, y0)) + $"mouse {x0} {y0}\nwait 0.1\n" + Click(x0 + 25, y0 - 25) + "screen\nquit\n");
             var screens = o.Split("== screen");
             Assert.Contains(") Discard?", screens[1]);
             Assert.Contains(") 15x Copper ore", screens[1]);
@@ -121,6 +124,8 @@ namespace Backpack.Tests
             Assert.Contains(") 3x Ruby", screens[3]);
             Assert.Contains("Backpack: Host jogou fora 3 pilhas (38 itens) da mochila.", o);
             Assert.Contains("TryGetItems: True []", o);
+            Assert.Contains("Backpack: Host jogou fora 1x SWORD_STEEL da mochila.", o);
+            Assert.Contains(") 1x Golden crown", screens[4]);
         }
 
         [Fact]

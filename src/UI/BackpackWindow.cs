@@ -153,6 +153,7 @@ internal class BackpackWindow : MonoBehaviour
     private CachedText _selectedText;
     private CachedText _discardText;
     private CachedText _confirmTitle;
+    private string _confirmTitleId;
     private CachedText _confirmMore;
 
     private void ResetSelection()
@@ -920,8 +921,10 @@ internal class BackpackWindow : MonoBehaviour
                 var item2 = ItemInfo.Get(entry.Value);
                 var titleColor = item2 != null ? ItemInfo.RarityColor(item2.Rarity) : Ui.Text;
 
+                // The id is compared as well, because the same slot and count can hold a different item.
                 var titleKey = CachedText.Key(entry.Key, n);
-                var titleText = _confirmTitle.Needs(titleKey) ? _confirmTitle.Set(titleKey, n + "x " + ItemInfo.Name(entry.Value)) : _confirmTitle.Text;
+                var titleText = _confirmTitle.Needs(titleKey) || _confirmTitleId != entry.Value ? _confirmTitle.Set(titleKey, n + "x " + ItemInfo.Name(entry.Value)) : _confirmTitle.Text;
+                _confirmTitleId = entry.Value;
                 Ui.Label(new Rect(x, at, w, 44f), titleText, Ui.H2, titleColor, TextAnchor.MiddleCenter);
 
                 // Under the name, so the colour above it isn't doing the telling on its own.
@@ -934,8 +937,10 @@ internal class BackpackWindow : MonoBehaviour
         }
         else
         {
+            // A null id marks this summary, whose key can equal a single stack's slot and count.
             var titleKey = CachedText.Key(stacks, items);
-            var titleText = _confirmTitle.Needs(titleKey) ? _confirmTitle.Set(titleKey, Lang.T(string.Format("{0} pilhas  ·  {1} {2}", stacks, items, items == 1 ? "item" : "itens"), string.Format("{0} stacks  ·  {1} {2}", stacks, items, items == 1 ? "item" : "items"))) : _confirmTitle.Text;
+            var titleText = _confirmTitle.Needs(titleKey) || _confirmTitleId != null ? _confirmTitle.Set(titleKey, Lang.T(string.Format("{0} pilhas  ·  {1} {2}", stacks, items, items == 1 ? "item" : "itens"), string.Format("{0} stacks  ·  {1} {2}", stacks, items, items == 1 ? "item" : "items"))) : _confirmTitle.Text;
+            _confirmTitleId = null;
             Ui.Label(new Rect(x, at, w, 40f), titleText, Ui.H2, Ui.Warn, TextAnchor.MiddleCenter);
             at += 44f;
 
