@@ -134,7 +134,7 @@ namespace Backpack
         /// Slot 3 costs 200, slot 4 costs 350, and slot 5 costs 500.
         /// </summary>
         internal static int SlotPrice(int slot) =>
-            FirstSlotPrice + SlotPriceStep * (Math.Max(FirstInventorySlot + 1, slot) - (FirstInventorySlot + 1));
+            FirstSlotPrice + SlotPriceStep * (Math.Max(BaseSlots + 1, slot) - (BaseSlots + 1));
 
         internal static void Verbose(string text)
         {
@@ -157,7 +157,7 @@ namespace Backpack
             gameObject.AddComponent<InputGuard>();
             gameObject.AddComponent<QuickStore>();
 
-            Log.LogInfo($"{"Backpack"} v{"1.1.0"} carregado. {BackpackSave.Slots} espaços na mochila.");
+            Log.LogInfo($"Backpack v{Version} carregado. {BackpackSave.Slots} espaços na mochila.");
         }
 
         /// <summary>Cada arquivo de patch é uma classe com [HarmonyPatch]. Patch cada uma à parte pra uma

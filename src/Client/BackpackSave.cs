@@ -16,15 +16,15 @@ namespace Backpack.Client
         /// <summary>
         /// Slots stays within 2..12, so Level is 0..10, matching the shop card's MaxLevel.
         /// </summary>
-        public static int Slots { get; private set; } = 2;     // mínimo: 2 espaços
-        public static int Level => Slots - 2;                  // vagas compradas
+        public static int Slots { get; private set; } = Plugin.BaseSlots;     // mínimo: 2 espaços
+        public static int Level => Slots - Plugin.BaseSlots;                  // vagas compradas
 
         // Só fica com o novo valor se gravou: uma falha não pode dar espaço de graça.
         public static bool TrySetSlots(int slots)
         {
             var before = Slots;
             // A request above 12 is stored as 12 and still returns true if the write succeeds.
-            Slots = Mathf.Clamp(slots, 2, 12);
+            Slots = Mathf.Clamp(slots, Plugin.BaseSlots, Plugin.MaxSlots);
             if (Write()) return true;
             Slots = before;
             return false;
@@ -44,7 +44,7 @@ namespace Backpack.Client
                     if (eq <= 0 || line.Substring(0, eq).Trim() != "espacos") continue;
                     if (int.TryParse(line.Substring(eq + 1).Trim(), NumberStyles.Integer,
                                      CultureInfo.InvariantCulture, out var n))
-                        Slots = Mathf.Clamp(n, 2, 12);
+                        Slots = Mathf.Clamp(n, Plugin.BaseSlots, Plugin.MaxSlots);
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Backpack: não deu para ler {FilePath} (segue com 2 espaços): {e.Message}"); }

@@ -105,7 +105,7 @@ namespace Backpack.Client
             // otherwise the request is stale.
             if (occupantId != (msg.ToItemId ?? "")) return BackpackOps.BackpackChanged;
             // Inventory entries below index 2 are never stored from.
-            if (index < 2 || index >= inv.InventoryEntries.Count) return BackpackOps.InventoryChanged;
+            if (index < Plugin.FirstInventorySlot || index >= inv.InventoryEntries.Count) return BackpackOps.InventoryChanged;
             var entry = inv.InventoryEntries[index];
             if (entry.IsEmpty || entry.itemID != msg.ItemId) return BackpackOps.InventoryChanged;
             var data = ItemInfo.Get(entry.itemID);
@@ -160,9 +160,8 @@ namespace Backpack.Client
         static int Capacity(FirstPersonController player, InventorySystem inv, ItemDataSO data)
         {
             int limit = BackpackOps.StackLimit(player, data), total = 0;
-            foreach (var e in inv.InventoryEntries)
+            foreach (var entry in inv.InventoryEntries)
             {
-                var entry = e;
                 if (!entry.slotParameters.CanReceiveItem(data.itemID)) continue;
                 if (entry.IsEmpty) total += limit;
                 else if (data.isStackable && entry.itemID == data.itemID && entry.count < limit)

@@ -64,7 +64,7 @@ namespace Backpack.Client
             int slot = inv.slotSelected;
             // Entries below index 2 are never stored, the same rule LocalBackpack.BeginStore
             // applies.
-            if (slot < 2 || slot >= inv.InventoryEntries.Count) return;
+            if (slot < Plugin.FirstInventorySlot || slot >= inv.InventoryEntries.Count) return;
             var entry = inv.InventoryEntries[slot];
             if (entry.IsEmpty) return;
             var data = ItemInfo.Get(entry.itemID);

@@ -28,7 +28,7 @@ namespace Backpack.Game
         {
             // The clamp keeps the argument within 3..12, the same range BackpackSave allows for
             // slots; at max level it still prices slot 12.
-            return Plugin.SlotPrice(2 + Mathf.Clamp(nextLevel, 1, MaxLevel));
+            return Plugin.SlotPrice(Plugin.BaseSlots + Mathf.Clamp(nextLevel, 1, MaxLevel));
         }
 
         public string GetLocalizedTitle() => Lang.T("Mochila", "Backpack");
@@ -37,7 +37,7 @@ namespace Backpack.Game
         {
             int s = BackpackSave.Slots;
             // At 12 slots, the save's cap, no next count is shown.
-            return s >= 12
+            return s >= Plugin.MaxSlots
                 ? Lang.T($"Segure B na partida para abrir.\nEspaços: {s}",
                          $"Hold B in a run to open.\nSlots: {s}")
                 : Lang.T($"Segure B na partida para abrir.\nEspaços: {s} → {s + 1}",

@@ -65,7 +65,7 @@ internal static class BackpackOps
         int fromInv = msg.From, toBack = msg.To;
         // Inventory slots 0 and 1 are never accepted as a source; only index 2 and up can be
         // stored from.
-        if (fromInv < 2 || fromInv >= entries.Count) return InventoryChanged;
+        if (fromInv < Plugin.FirstInventorySlot || fromInv >= entries.Count) return InventoryChanged;
         if (toBack < 0 || toBack >= bp.Slots) return BackpackChanged;
 
         var entry = entries[fromInv];
@@ -119,7 +119,7 @@ internal static class BackpackOps
         var entries = inv.InventoryEntries;
         int fromBack = msg.From, toInv = msg.To;
         if (fromBack < 0 || fromBack >= bp.Slots) return BackpackChanged;
-        if (toInv < 2 || toInv >= entries.Count) return InventoryChanged;
+        if (toInv < Plugin.FirstInventorySlot || toInv >= entries.Count) return InventoryChanged;
         if (bp.IsEmpty(fromBack) || bp.Ids[fromBack] != msg.ItemId) return BackpackChanged;
 
         var entry = entries[toInv];

@@ -88,7 +88,7 @@ internal class BackpackServer : MonoBehaviour
         _beacon = BackpackBeacon.Create(Vector3.zero, Quaternion.identity);
         // ForceShown makes the beacon visible to every client regardless of interest management.
         _beacon.GetComponent<NetworkIdentity>().visibility = Visibility.ForceShown;
-        NetworkServer.Spawn(_beacon, 1112558337u);
+        NetworkServer.Spawn(_beacon, BackpackNet.BeaconAssetId);
         Plugin.Verbose("Backpack: farol da partida criado.");
     }
 
@@ -140,7 +140,7 @@ internal class BackpackServer : MonoBehaviour
     {
         var key = KeyOf(player, conn);
         // The slot count from the client is clamped to 2–12.
-        int slots = Mathf.Clamp(msg.Slots, 2, 12);
+        int slots = Mathf.Clamp(msg.Slots, Plugin.BaseSlots, Plugin.MaxSlots);
         if (_backpacks.TryGetValue(key, out var existing))
         {
             // A returning player keeps their backpack, which is bound to the new connection.

@@ -9,8 +9,8 @@ namespace Backpack.Server
     {
         public readonly ulong Key;
         public readonly string Name;
-        public readonly string[] Ids = new string[12];
-        public readonly int[] Counts = new int[12];
+        public readonly string[] Ids = new string[Plugin.MaxSlots];
+        public readonly int[] Counts = new int[Plugin.MaxSlots];
         public int Slots;
         public NetworkConnectionToClient Conn;   // null se estiver offline
         public bool Dirty;                       // mudou e precisa reenviar
@@ -22,7 +22,7 @@ namespace Backpack.Server
             Name = name;
             // Slots always stays within 2..12, the size of Ids and Counts. For example, 20 becomes
             // 12 and 0 becomes 2.
-            Slots = Mathf.Clamp(slots, 2, 12);
+            Slots = Mathf.Clamp(slots, Plugin.BaseSlots, Plugin.MaxSlots);
         }
 
         public bool IsEmpty(int i) => string.IsNullOrEmpty(Ids[i]) || Counts[i] <= 0;
@@ -37,7 +37,7 @@ namespace Backpack.Server
         }
 
         /// <summary>Cresce até o número de slots pedido (nunca encurta).</summary>
-        public void Grow(int slots) => Slots = Mathf.Clamp(Mathf.Max(Slots, slots), 2, 12);
+        public void Grow(int slots) => Slots = Mathf.Clamp(Mathf.Max(Slots, slots), Plugin.BaseSlots, Plugin.MaxSlots);
 
         public int Used()
         {

@@ -131,7 +131,7 @@ internal class BackpackWindow : MonoBehaviour
     private bool _dragging;
 
     // Everything the drop hit-testing needs, in fixed arrays so nothing is allocated per frame.
-    private readonly Rect[] _backpackRects = new Rect[12];
+    private readonly Rect[] _backpackRects = new Rect[Plugin.MaxSlots];
     private int _backpackRectCount;
     private readonly Rect[] _inventoryRects = new Rect[MaxInventoryTiles];
     private int _inventoryRectCount;
@@ -213,8 +213,8 @@ internal class BackpackWindow : MonoBehaviour
         // The player's inventory, without its first two entries.
         var inv = LocalInventory();
         // Two entries are skipped, and the rest is capped at MaxInventoryTiles to fit the fixed
-        // rect arrays. This pairs with tile = 2 + i below.
-        var invCount = inv != null ? Mathf.Clamp(inv.InventoryEntries.Count - 2, 0, MaxInventoryTiles) : 0;
+        // rect arrays. This pairs with tile = Plugin.FirstInventorySlot + i below.
+        var invCount = inv != null ? Mathf.Clamp(inv.InventoryEntries.Count - Plugin.FirstInventorySlot, 0, MaxInventoryTiles) : 0;
         var panelHeight = PanelHeight(slots, invCount);
 
         // A quick ease on the way in.
@@ -275,7 +275,7 @@ internal class BackpackWindow : MonoBehaviour
         var counts = hasState ? BackpackClient.State.Counts : null;
         // The backpack hit-test array holds 12 rects, so the count is clamped to that before
         // anything indexes it.
-        slots = Mathf.Clamp(slots, 0, 12);
+        slots = Mathf.Clamp(slots, 0, Plugin.MaxSlots);
 
         // Anything that arrived since last time may have moved or emptied a slot, so marks and a drag
         // that no longer match what's there are dropped.
@@ -341,9 +341,9 @@ internal class BackpackWindow : MonoBehaviour
         DrawToolbar(toolbar, ids, counts, slots);
 
         // The backpack grid.
-        var gripX = panel.x + DiscardMarkSize;
-        var gripW = panel.width - 48f;
-        var gridCard = new Rect(gripX, panel.y + BackpackCardTop, gripW, GridHeight(slots) + 28f);
+        var gridX = panel.x + DiscardMarkSize;
+        var gridW = panel.width - 48f;
+        var gridCard = new Rect(gridX, panel.y + BackpackCardTop, gridW, GridHeight(slots) + 28f);
         Ui.Card(gridCard);
 
         // Stored for the drop test.
@@ -362,8 +362,8 @@ internal class BackpackWindow : MonoBehaviour
 
         // The player's own inventory, from its third entry on.
         var y = gridCard.yMax + 10f;
-        Ui.Label(new Rect(gripX + 6f, y, 300f, 30f), Lang.T("Inventário", "Inventory"), Ui.Body, Ui.Muted);
-        var inventoryCard = new Rect(gripX, y + 34f, gripW, GridHeight(invCount) + 28f);
+        Ui.Label(new Rect(gridX + 6f, y, 300f, 30f), Lang.T("Inventário", "Inventory"), Ui.Body, Ui.Muted);
+        var inventoryCard = new Rect(gridX, y + 34f, gridW, GridHeight(invCount) + 28f);
         Ui.Card(inventoryCard);
         _inventoryRectCount = invCount;
         // At least one column is assumed, so an empty inventory doesn't produce a negative width.
@@ -373,7 +373,7 @@ internal class BackpackWindow : MonoBehaviour
         {
             // The inventory index is passed to DrawSlot as the slot's home, and _inventorySlots
             // maps each rect back to it.
-            var tile = 2 + i;
+            var tile = Plugin.FirstInventorySlot + i;
             // inv is never null here: invCount is 0 whenever inv is null.
             var entry = inv.InventoryEntries[tile];
 
@@ -472,16 +472,16 @@ internal class BackpackWindow : MonoBehaviour
     {
         if (_selectMode)
         {
-            var half = new Rect(footer.x, footer.y, footer.width - 230f - 12f, footer.height);
+            var summaryArea = new Rect(footer.x, footer.y, footer.width - 230f - 12f, footer.height);
 
             CountSelection(counts, out var stacks, out var items);
             var summaryKey = CachedText.Key(stacks, items);
             var summaryText = _selectedText.Needs(summaryKey) ? _selectedText.Set(summaryKey, stacks == 0 ? Lang.T("Nenhuma pilha marcada", "No stacks marked") : Lang.T(string.Format("{0} {1}  ·  {2} {3}", stacks, stacks == 1 ? "pilha marcada" : "pilhas marcadas", items, items == 1 ? "item" : "itens"), string.Format("{0} {1}  ·  {2} {3}", stacks, stacks == 1 ? "stack marked" : "stacks marked", items, items == 1 ? "item" : "items"))) : _selectedText.Text;
-            Ui.Label(new Rect(half.x, half.y, half.width, 32f), summaryText, Ui.Body, stacks > 0 ? Ui.Warn : Ui.Muted);
+            Ui.Label(new Rect(summaryArea.x, summaryArea.y, summaryArea.width, 32f), summaryText, Ui.Body, stacks > 0 ? Ui.Warn : Ui.Muted);
 
-            var marked = HoverLine(ids, counts, inv, out var markColor, out var markRarity);
-            if (marked != null)
-                Ui.Label(new Rect(half.x, half.y + 30f, half.width, 26f), marked, Ui.Small, markColor);
+            var hovered = HoverLine(ids, counts, inv, out var hoverColor, out _);
+            if (hovered != null)
+                Ui.Label(new Rect(summaryArea.x, summaryArea.y + 30f, summaryArea.width, 26f), hovered, Ui.Small, hoverColor);
 
             var discardText = _discardText.Needs(stacks) ? _discardText.Set(stacks, Lang.T(string.Format("Jogar fora ({0})", stacks), string.Format("Discard ({0})", stacks))) : _discardText.Text;
             if (Ui.Button(new Rect(footer.xMax - 230f, footer.y + 2f, 230f, 54f), discardText, ButtonKind.Red, stacks > 0, icon: PixelArt.Icon(UiIcon.Close)))
@@ -611,9 +611,9 @@ internal class BackpackWindow : MonoBehaviour
             // Empty, but reserved for an item: a faint icon of what belongs there.
             Ui.Inset(r);
 
-            var kindSlot = forcedId != null ? ItemInfo.Get(forcedId) : null;
-            if (kindSlot != null && kindSlot.itemIcon != null)
-                Ui.SpriteFit(new Rect(r.x + 18f, r.y + 18f, r.width - 36f, r.height - 36f), kindSlot.itemIcon, 0.25f);
+            var forcedItem = forcedId != null ? ItemInfo.Get(forcedId) : null;
+            if (forcedItem != null && forcedItem.itemIcon != null)
+                Ui.SpriteFit(new Rect(r.x + 18f, r.y + 18f, r.width - 36f, r.height - 36f), forcedItem.itemIcon, 0.25f);
         }
         else
         {
@@ -695,8 +695,8 @@ internal class BackpackWindow : MonoBehaviour
             case EventType.Repaint:
                 if (_dragging)
                 {
-                    var pull = ev.mousePosition;
-                    var ghost = new Rect(pull.x - 34f, pull.y - 34f, 68f, 68f);
+                    var mouse = ev.mousePosition;
+                    var ghost = new Rect(mouse.x - 34f, mouse.y - 34f, 68f, 68f);
                     var dragged = ItemInfo.Get(_dragId);
                     if (dragged != null && dragged.itemIcon != null)
                         Ui.SpriteFit(ghost, dragged.itemIcon, 0.9f);
@@ -918,8 +918,8 @@ internal class BackpackWindow : MonoBehaviour
             foreach (var entry in _confirm)
             {
                 var n = BackpackCount(counts, ids, entry.Key);
-                var item2 = ItemInfo.Get(entry.Value);
-                var titleColor = item2 != null ? ItemInfo.RarityColor(item2.Rarity) : Ui.Text;
+                var item = ItemInfo.Get(entry.Value);
+                var titleColor = item != null ? ItemInfo.RarityColor(item.Rarity) : Ui.Text;
 
                 // The id is compared as well, because the same slot and count can hold a different item.
                 var titleKey = CachedText.Key(entry.Key, n);
@@ -928,7 +928,7 @@ internal class BackpackWindow : MonoBehaviour
                 Ui.Label(new Rect(x, at, w, 44f), titleText, Ui.H2, titleColor, TextAnchor.MiddleCenter);
 
                 // Under the name, so the colour above it isn't doing the telling on its own.
-                Ui.Label(new Rect(x, at + 44f, w, 28f), item2 != null ? ItemInfo.RarityName(item2.Rarity) : "", Ui.Small, Ui.WithAlpha(titleColor, 0.8f), TextAnchor.MiddleCenter);
+                Ui.Label(new Rect(x, at + 44f, w, 28f), item != null ? ItemInfo.RarityName(item.Rarity) : "", Ui.Small, Ui.WithAlpha(titleColor, 0.8f), TextAnchor.MiddleCenter);
                 break;
             }
 
@@ -958,8 +958,8 @@ internal class BackpackWindow : MonoBehaviour
                 }
 
                 var n = BackpackCount(counts, ids, entry.Key);
-                var item2 = ItemInfo.Get(entry.Value);
-                Ui.Label(new Rect(x, at, w, 26f), n + "x " + ItemInfo.Name(entry.Value), Ui.Small, item2 != null ? ItemInfo.RarityColor(item2.Rarity) : Ui.Text, TextAnchor.MiddleCenter);
+                var item = ItemInfo.Get(entry.Value);
+                Ui.Label(new Rect(x, at, w, 26f), n + "x " + ItemInfo.Name(entry.Value), Ui.Small, item != null ? ItemInfo.RarityColor(item.Rarity) : Ui.Text, TextAnchor.MiddleCenter);
                 at += 26f;
                 shown++;
             }

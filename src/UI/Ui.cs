@@ -191,13 +191,13 @@ namespace Backpack.UI
         {
             private readonly int _w;
             private readonly int _h;
-            private readonly UnityEngine.Color32[] _c;
+            private readonly UnityEngine.Color32[] _pixels;
 
             public Px(int w, int h)
             {
                 _w = w;
                 _h = h;
-                _c = new UnityEngine.Color32[w * h];
+                _pixels = new UnityEngine.Color32[w * h];
             }
 
             public void Set(int x, int y, UnityEngine.Color32 color)
@@ -210,7 +210,7 @@ namespace Backpack.UI
 
                 // Rows are stored bottom-up because Texture2D pixel row 0 is the bottom. Drawing
                 // code can then treat y = 0 as the top. In a 24-high grid, y = 0 lands in row 23.
-                _c[(_h - 1 - y) * _w + x] = color;
+                _pixels[(_h - 1 - y) * _w + x] = color;
             }
 
             public void Fill(int x, int y, int w, int h, UnityEngine.Color32 color)
@@ -263,7 +263,7 @@ namespace Backpack.UI
                         // This is a nearest-neighbour upscale: each source pixel becomes a scale x
                         // scale block. A 24x24 grid at scale 2 becomes 48x48, so Nine borders are
                         // in upscaled pixels. A border of 12 covers 6 source pixels.
-                        pixels[y * W + x] = _c[(y / scale) * _w + (x / scale)];
+                        pixels[y * W + x] = _pixels[(y / scale) * _w + (x / scale)];
                     }
                 }
 
@@ -702,7 +702,7 @@ namespace Backpack.UI
             // Height is not part of the key, so rects with the same x, y and width share one
             // animation value. Positions are truncated to int.
             int key = (int)r.x * 73856093 ^ (int)r.y * 19349663 ^ (int)r.width * 83492791;
-            _ = HoverAmounts.TryGetValue(key, out float a);
+            HoverAmounts.TryGetValue(key, out float a);
             // The step is capped at 0.1 s of frame time and the speed is 9 per second, so a full
             // fade takes about 0.11 s.
             a = UnityEngine.Mathf.MoveTowards(a, hover ? 1f : 0f, UnityEngine.Mathf.Min(0.1f, UnityEngine.Time.unscaledDeltaTime) * 9f);
@@ -832,7 +832,7 @@ namespace Backpack.UI
             float x = r.x + UnityEngine.Mathf.Max(8f, (r.width - contentW) / 2f);
             float centerY = top + height / 2f;
 
-            UnityEngine.Color tc = enabled ? Text : new UnityEngine.Color(0.62f, 0.64f, 0.68f, 1f);
+            UnityEngine.Color textColor = enabled ? Text : new UnityEngine.Color(0.62f, 0.64f, 0.68f, 1f);
             float alpha = enabled ? 1f : 0.55f;
 
             if (icon != null)
@@ -850,7 +850,7 @@ namespace Backpack.UI
 
             if (!string.IsNullOrEmpty(text))
             {
-                Label(new UnityEngine.Rect(x, top, textW + 4f, height), text, style, tc, UnityEngine.TextAnchor.MiddleLeft);
+                Label(new UnityEngine.Rect(x, top, textW + 4f, height), text, style, textColor, UnityEngine.TextAnchor.MiddleLeft);
             }
         }
 

@@ -1,8 +1,6 @@
 using System;
-using Backpack.Net;
 using HarmonyLib;
 using Mirror;
-using UnityEngine;
 
 namespace Backpack.Net
 {
