@@ -152,7 +152,7 @@ namespace Backpack
 
         private static void Lamp(Vector3 at, float lumen)
         {
-            var l = new GameObject($"Lamp") { layer = _layer, };
+            var l = new GameObject("Lamp") { layer = _layer, };
             l.transform.SetParent(_root.transform, false);
             l.transform.position = at;
 

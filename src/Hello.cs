@@ -10,7 +10,7 @@ namespace Backpack
     /// </summary>
     internal static class Hello
     {
-        private const string Version = "0.1.0";
+        private const string Version = PluginInfo.Version;
 
         private static readonly Dictionary<ulong, float> Pending = new();
         private static readonly HashSet<ulong> Modded = new();

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Backpack
 {
-    [BepInPlugin("zenlebex.lethalcompany.backpack", "Backpack", "0.1.0")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     [BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.rune580.LethalCompanyInputUtils", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
@@ -18,9 +18,9 @@ namespace Backpack
         internal static ConfigEntry<bool> VerboseLog, AutoStow, Sounds, HudCounter;
         internal static ConfigEntry<string> PanelKey, StowKey;
         internal static bool InputUtilsLoaded;
-        internal static readonly ConfigEntry<int>[] RowPrice = new ConfigEntry<int>[3];
+        internal static readonly ConfigEntry<int>[] RowPrice = new ConfigEntry<int>[Pack.MaxTier];
 
-        private readonly Harmony _harmony = new Harmony("zenlebex.lethalcompany.backpack");
+        private readonly Harmony _harmony = new Harmony(PluginInfo.Guid);
 
         /// <summary>
         /// Runs once when BepInEx loads the plugin. Config entries are bound before PatchAll, so
@@ -39,19 +39,19 @@ namespace Backpack
             StowKey          = Config.Bind("Keys", "QuickStowKey", "<Keyboard>/x", "Stows the item in your hand into the first free pack slot. Used when InputUtils isn't installed.");
             InputUtilsLoaded = Chainloader.PluginInfos.ContainsKey("com.rune580.LethalCompanyInputUtils");
 
-            // Rows 2 to 4, priced 150, 300 and 450 by default; the row number is b + 2, so the
+            // Rows 2 to 4, priced 150, 300 and 450 by default; the row number is i + 2, so the
             // Row2 key maps to index 0.
             int[] defaults = { 150, 300, 450 };
-            for (int b = 0; b < 3; b++)
+            for (int i = 0; i < Pack.MaxTier; i++)
             {
                 // The loop variable is copied so each handler keeps its own index rather than the
                 // value the loop ends on.
-                int b0 = b;
-                RowPrice[b] = Config.Bind("Prices", $"Row{b + 2}", defaults[b], new ConfigDescription($"Host only. Credits for backpack row {b + 2} ({4 * (b + 2)} pack slots for the whole crew).", new AcceptableValueRange<int>(0, 100000)));
-                Pack.Prices[b] = RowPrice[b].Value;
-                RowPrice[b].SettingChanged += (_, __) =>
+                int index = i;
+                RowPrice[i] = Config.Bind("Prices", $"Row{i + 2}", defaults[i], new ConfigDescription($"Host only. Credits for backpack row {i + 2} ({Pack.RowSize * (i + 2)} pack slots for the whole crew).", new AcceptableValueRange<int>(0, 100000)));
+                Pack.Prices[i] = RowPrice[i].Value;
+                RowPrice[i].SettingChanged += (_, __) =>
                 {
-                    Pack.Prices[b0] = RowPrice[b0].Value;
+                    Pack.Prices[index] = RowPrice[index].Value;
                     // A price change takes effect at once: the host sends it to every client in a
                     // full resync.
                     if (Net.IsHost) Net.SendFull(ulong.MaxValue);

@@ -67,10 +67,10 @@ namespace Backpack
             if (hand < 0 || hand >= me.ItemSlots.Length) return "no hand slot selected";
             if (slot < 0 || slot >= Pack.Unlocked)
             {
-                if (slot >= 16) return "no such slot";
+                if (slot >= Pack.Slots) return "no such slot";
                 // Slots 0 to 3 are always unlocked, so a locked slot is in row 2 or higher. Prices
                 // is indexed by row minus two, so slot 9 is row 3 and uses Prices[1].
-                return string.Format("Row {0} is locked: ${1} at the terminal", slot / 4 + 1, Pack.Prices[slot / 4 - 1]);
+                return string.Format("Row {0} is locked: ${1} at the terminal", slot / Pack.RowSize + 1, Pack.Prices[slot / Pack.RowSize - 1]);
             }
             var held = me.ItemSlots[hand];
             if (held != null && held.itemProperties.twoHanded) return "Too big for the pack";

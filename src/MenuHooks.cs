@@ -27,8 +27,8 @@ namespace Backpack
             var tiers = new string[4];
             // Tier t unlocks t+1 rows of four. For example, tier 3 gives 16 slots, which matches
             // the 16-slot limit in Local.Check.
-            for (int t = 0; t <= 3; t++)
-                tiers[t] = string.Format("{0} ({1} slots)", t, 4 * (t + 1));
+            for (int t = 0; t <= Pack.MaxTier; t++)
+                tiers[t] = string.Format("{0} ({1} slots)", t, Pack.RowSize * (t + 1));
 
             MenuApi.Choice(Tab, "Backpack tier", tiers, (Func<int, string>)(t =>
             {

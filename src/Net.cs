@@ -75,7 +75,7 @@ internal static class Net
             Pack.ApplyState(p, ids, hand, handId); });
         mm.RegisterNamedMessageHandler(FullMsg, (s, r) => { if (IsHost) return;
             r.ReadValueSafe(out int tier); r.ReadValueSafe(out bool locked);
-            var prices = new int[3]; for (int i = 0; i < 3; i++) r.ReadValueSafe(out prices[i]);
+            var prices = new int[Pack.MaxTier]; for (int i = 0; i < Pack.MaxTier; i++) r.ReadValueSafe(out prices[i]);
             // n comes from the host; each of the n entries is read as a player index followed by
             // Pack.Slots ids.
             r.ReadValueSafe(out int n);
@@ -123,7 +123,7 @@ internal static class Net
     {
         using var w = new FastBufferWriter(64, Allocator.Temp);
         // This version string must match the one SendWelcome writes.
-        w.WriteValueSafe("0.1.0");
+        w.WriteValueSafe(PluginInfo.Version);
         ToHost(HelloMsg, w);
     }
 
@@ -133,8 +133,7 @@ internal static class Net
         // to itself.
         if (IsHost) { Pack.HostRequest(LocalIdx, 0, op, a, b, expect); return; }
         using var w = new FastBufferWriter(32, Allocator.Temp);
-        byte o = (byte)op;
-        w.WriteValueSafe(o); w.WriteValueSafe(a); w.WriteValueSafe(b); w.WriteValueSafe(expect);
+        w.WriteValueSafe((byte)op); w.WriteValueSafe(a); w.WriteValueSafe(b); w.WriteValueSafe(expect);
         ToHost(ReqMsg, w);
     }
 
@@ -162,7 +161,7 @@ internal static class Net
     internal static void SendWelcome(ulong to)
     {
         using var w = new FastBufferWriter(64, Allocator.Temp);
-        w.WriteValueSafe("0.1.0");
+        w.WriteValueSafe(PluginInfo.Version);
         NM.CustomMessagingManager.SendNamedMessage(WelcomeMsg, to, w);
     }
 
@@ -189,11 +188,11 @@ internal static class Net
         // 65536 bytes. That allows roughly 496 players.
         using var w = new FastBufferWriter(16 + all.Count * 132, Allocator.Temp, 65536);
         w.WriteValueSafe(Pack.Tier); w.WriteValueSafe(Pack.Locked);
-        for (int i = 0; i < 3; i++) w.WriteValueSafe(Pack.Prices[i]);
-        int n = all.Count; w.WriteValueSafe(n);
+        for (int i = 0; i < Pack.MaxTier; i++) w.WriteValueSafe(Pack.Prices[i]);
+        w.WriteValueSafe(all.Count);
         foreach (var kv in all)
         {
-            int p = kv.Key; w.WriteValueSafe(p);
+            w.WriteValueSafe(kv.Key);
             for (int i = 0; i < Pack.Slots; i++) w.WriteValueSafe(kv.Value[i]);
         }
         // Fragmented delivery is used because the message grows with the player count and can
@@ -208,7 +207,7 @@ internal static class Net
         // Allows 12 bytes per item (i32 slot plus u64 id) plus the header and the position and yaw
         // fields.
         using var w = new FastBufferWriter(24 + 12 * items.Count, Allocator.Temp);
-        w.WriteValueSafe(player); int n = items.Count; w.WriteValueSafe(n);
+        w.WriteValueSafe(player); w.WriteValueSafe(items.Count);
         foreach (var (slot, id) in items) { w.WriteValueSafe(slot); w.WriteValueSafe(id); }
         w.WriteValueSafe(at); w.WriteValueSafe(yaw);
         // The recipient list is copied once so the log line and the sends use the same set.

@@ -27,13 +27,13 @@ internal class Overlay : MonoBehaviour
         sb.Append($"<b>Backpack</b> tier {Pack.Tier} ({Pack.Unlocked} slots){(Pack.Locked ? " LOCKED" : "")}  " +
                   $"states {Pack.StatesApplied} fulls {Pack.FullsApplied} refused {Pack.Refused}\n");
         int diff = 0;
-        var local_ids = Pack.Of(local);
-        var host_ids = Pack.LastFromHost(local);
+        var localIds = Pack.Of(local);
+        var hostIds = Pack.LastFromHost(local);
         for (int i = 0; i < Pack.Slots; i++)
         {
             // When nothing has come from the host for this player yet, b is 0 and only the
             // held-object checks can flag a slot.
-            ulong a = local_ids[i], b = host_ids != null ? host_ids[i] : 0;
+            ulong a = localIds[i], b = hostIds != null ? hostIds[i] : 0;
             string extra = "";
             if (a != 0)
             {
@@ -46,12 +46,12 @@ internal class Overlay : MonoBehaviour
             }
             // A mismatch is counted against the host only once host data exists; the local object
             // checks apply either way.
-            bool mismatch = (host_ids != null && a != b) || extra.Length > 0;
+            bool mismatch = (hostIds != null && a != b) || extra.Length > 0;
             if (mismatch)
             {
                 diff++;
             }
-            string line = $"{i,2}{(i >= Pack.Unlocked ? " (locked)" : "")}: {a} | host {(host_ids == null ? "-" : b.ToString())}{extra}";
+            string line = $"{i,2}{(i >= Pack.Unlocked ? " (locked)" : "")}: {a} | host {(hostIds == null ? "-" : b.ToString())}{extra}";
             sb.Append(mismatch ? $"<color=#ff6060>{line}</color>" : line).Append('\n');
         }
         sb.Append(diff == 0 ? "<color=#80ff80>in sync</color>" : $"<color=#ff6060>{diff} slot(s) differ</color>");

@@ -265,7 +265,7 @@ internal class Panel : MonoBehaviour
     {
         // Moves into a locked slot are refused before any request is sent. Row numbers are
         // 1-based: slot 9 is in row 3.
-        if (to >= Pack.Unlocked) { Local.Say($"Row {to / 4 + 1} is locked"); return; }
+        if (to >= Pack.Unlocked) { Local.Say($"Row {to / Pack.RowSize + 1} is locked"); return; }
         if (!Pack.RequestMove(from, to)) Local.Say(Pack.LocalBlocker(Local.Me) ?? "Can't move that now");
     }
 
@@ -273,7 +273,7 @@ internal class Panel : MonoBehaviour
     {
         if (slot < 0) return null;
         // Locked slots show only the purchase hint and never read the pack contents.
-        if (slot >= Pack.Unlocked) return $"<color=#cdA578>Locked.</color> Buy row {slot / 4 + 1} at the terminal: BUY BACKPACK";
+        if (slot >= Pack.Unlocked) return $"<color=#cdA578>Locked.</color> Buy row {slot / Pack.RowSize + 1} at the terminal: BUY BACKPACK";
         PlayerControllerB me = Local.Me;
         GrabbableObject g = Pack.Resolve(Pack.Of(Net.LocalIdx)[slot]);
         GrabbableObject hand = me != null && me.currentItemSlot >= 0 && me.currentItemSlot < me.ItemSlots.Length
@@ -309,7 +309,7 @@ internal class Panel : MonoBehaviour
     {
         PlayerControllerB me = Local.Me;
         int idx = Net.LocalIdx;
-        ulong[] keys = Pack.Of(idx);
+        ulong[] ids = Pack.Of(idx);
         int count = Pack.Count(idx);
         _title.text = $"BACKPACK  <color=#{ColorUtility.ToHtmlStringRGB(Cream)}>{count}/{Pack.Unlocked}</color>";
         string blocked = Pack.LocalBlocker(me);
@@ -319,15 +319,15 @@ internal class Panel : MonoBehaviour
         // Local.Busy covers both directions. QuickStow, or a hand item going into an empty slot,
         // reads as stowing; anything else reads as taking out. The "busy" blocker is left out here
         // because the progress text already says the same.
-        _status.text = Local.Busy ? (Local.Pending == Local.Kind.QuickStow || (hand != null && keys[Local.PendingSlot] == 0) ? "Stowing..." : "Taking out...")
+        _status.text = Local.Busy ? (Local.Pending == Local.Kind.QuickStow || (hand != null && ids[Local.PendingSlot] == 0) ? "Stowing..." : "Taking out...")
                      : blocked != null && blocked != "busy" ? $"<color=#ff5a46>{blocked}</color>"
                      : Time.time < Local.StatusUntil ? Local.Status : "";
         for (int i = 0; i < _cells.Count; i++)
         {
             CellUi c = _cells[i];
             bool unlocked = i < Pack.Unlocked;
-            // Keys in locked slots are never resolved, so those cells always draw empty.
-            GrabbableObject g = unlocked ? Pack.Resolve(keys[i]) : null;
+            // Ids in locked slots are never resolved, so those cells always draw empty.
+            GrabbableObject g = unlocked ? Pack.Resolve(ids[i]) : null;
             bool hover = i == _hover && !_dragging;
             // The source cell stays where it is and fades to 30% alpha, so the slot indices the
             // cursor maps to never shift mid-drag.
@@ -368,8 +368,7 @@ internal class Panel : MonoBehaviour
             _rowLabels[r].color = got ? Tan : Grey;
         }
         // The bar fills over the same one second that triggers the unpack in Mouse.
-        float f = _unpackHeld ? Mathf.Clamp01(Time.time - _unpackStart) : 0f;
-        _unpackFill.fillAmount = f;
+        _unpackFill.fillAmount = _unpackHeld ? Mathf.Clamp01(Time.time - _unpackStart) : 0f;
         _unpackText.text = count == 0 ? "<color=#787470>UNPACK (hold 1 s)</color>" : "UNPACK (hold 1 s)";
     }
 
@@ -449,9 +448,9 @@ internal class Panel : MonoBehaviour
         _hint = Text(_root, "Click: swap with your hand    Drag: move    Drag out: drop    [B] close    Walk, don't look", 17f, Tan, new Vector2(0, GridH + 50), new Vector2(GridW + LabelW, 26));
         _hand = Text(_root, "", 20f, Cream, new Vector2(0, GridH + 22), new Vector2(GridW + LabelW, 28));
 
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < Pack.Slots; i++)
         {
-            int row = i / 4, col = i % 4;
+            int row = i / Pack.RowSize, col = i % Pack.RowSize;
             // Cells are laid out from the grid's top edge. Cell i sits at column i % 4 and row i /
             // 4, with a 118 px pitch (104 + 14).
             RectTransform c = Rect("Cell" + i, _root, new Vector2(Cell, Cell), new Vector2(col * (Cell + Gap), GridH - row * (Cell + Gap)), true);

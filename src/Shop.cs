@@ -37,11 +37,11 @@ namespace Backpack
         private static string Rows()
         {
             StringBuilder sb = new StringBuilder();
-            for (int r = 0; r <= 3; r++)
+            for (int r = 0; r <= Pack.MaxTier; r++)
             {
                 string cost = r == 0 ? "free" : "$" + Pack.Prices[r - 1];
                 string tag = r <= Pack.Tier ? "  [OWNED]" : r == Pack.Tier + 1 ? "  <- next" : "";
-                sb.Append(string.Format("* Row {0}: {1} pack slots // {2}{3}\n", r + 1, 4 * (r + 1), cost, tag));
+                sb.Append(string.Format("* Row {0}: {1} pack slots // {2}{3}\n", r + 1, Pack.RowSize * (r + 1), cost, tag));
             }
             return sb.ToString();
         }
@@ -82,7 +82,7 @@ namespace Backpack
                 TerminalNode n = Node(ref _info, "BackpackInfo");
                 n.displayText = "BACKPACK\n\nA pack on your back, beside your four hand slots. Crew-wide: every row you buy opens for everyone.\n\n" + Rows()
                     + string.Format("\nYou have {0} pack slots.", Pack.Unlocked)
-                    + (Pack.Tier < 3 ? " Type BUY BACKPACK for the next row.\n\n" : " Every row is bought.\n\n");
+                    + (Pack.Tier < Pack.MaxTier ? " Type BUY BACKPACK for the next row.\n\n" : " Every row is bought.\n\n");
                 return n;
             }
             if (typed == "buy backpack" || typed == "backpack buy" || typed == "buy backpacks")
@@ -95,7 +95,7 @@ namespace Backpack
                 TerminalNode c = Node(ref _confirm, "BackpackBuyConfirm");
                 // _confirmTier is 0-based and shown as +1. For example, tier 0 owned offers row 2
                 // with 8 slots in all.
-                c.displayText = string.Format("You have requested to order backpack row {0} ({1} more pack slots for the crew, {2} in all).\n", _confirmTier + 1, 4, 4 * (_confirmTier + 1))
+                c.displayText = string.Format("You have requested to order backpack row {0} ({1} more pack slots for the crew, {2} in all).\n", _confirmTier + 1, Pack.RowSize, Pack.RowSize * (_confirmTier + 1))
                     + string.Format("Total cost of item: ${0}.\n\nPlease CONFIRM or DENY.\n\n", Pack.NextPrice);
                 return c;
             }
@@ -108,7 +108,7 @@ namespace Backpack
             if (!Net.Online) return "Not in a game.";
             if (!Net.IsHost && !Hello.HostHasMod) return "The host doesn't have Backpack.";
             if (Pack.Locked) return "Backpack is locked for this lobby.";
-            if (Pack.Tier >= 3) return "Every backpack row is already bought.";
+            if (Pack.Tier >= Pack.MaxTier) return "Every backpack row is already bought.";
             // The shown row number is Tier + 2, because Tier is the 0-based row already owned.
             if (term != null && term.groupCredits < Pack.NextPrice) return string.Format("You can't afford it: row {0} costs ${1}, you have ${2}.", Pack.Tier + 2, Pack.NextPrice, term.groupCredits);
             return null;
@@ -128,7 +128,7 @@ namespace Backpack
             // shown as if they were.
             int shown = term != null ? (Net.IsHost ? term.groupCredits - price : term.groupCredits) : 0;
             n.displayText = string.Format("Ordered backpack row {0}! Everyone has {1} pack slots now. Your new balance is ${2}.\n\n",
-                _confirmTier + 1, 4 * (_confirmTier + 1), shown);
+                _confirmTier + 1, Pack.RowSize * (_confirmTier + 1), shown);
             n.playSyncedClip = 0;
             // Sent from host and client alike; the purchase only takes effect in HostBuy.
             Net.SendBuy(_confirmTier);
@@ -141,7 +141,7 @@ namespace Backpack
             if (!Net.IsHost) return;
             Terminal t = UnityEngine.Object.FindObjectOfType<Terminal>();
             string why = Pack.Locked ? "Backpack is locked for this lobby."
-                : tier != Pack.Tier + 1 || tier > 3 ? string.Format("The crew already has row {0}.", Pack.Tier + 1)
+                : tier != Pack.Tier + 1 || tier > Pack.MaxTier ? string.Format("The crew already has row {0}.", Pack.Tier + 1)
                 : t == null ? "No terminal."
                 : t.groupCredits < Pack.Prices[tier - 1] ? string.Format("Not enough credits (${0} of ${1}).", t.groupCredits, Pack.Prices[tier - 1]) : null;
             if (why != null)
@@ -155,11 +155,11 @@ namespace Backpack
                 Net.SendFull(sender);
                 return;
             }
-            int p = Pack.Prices[tier - 1];
-            t.groupCredits -= p;
+            int price = Pack.Prices[tier - 1];
+            t.groupCredits -= price;
             t.SyncGroupCreditsClientRpc(t.groupCredits, t.numberOfItemsInDropship);
             Bought++;
-            Plugin.Log.LogInfo(string.Format("Backpack: client {0} bought row {1} for ${2}; credits now {3}", sender, tier + 1, p, t.groupCredits));
+            Plugin.Log.LogInfo(string.Format("Backpack: client {0} bought row {1} for ${2}; credits now {3}", sender, tier + 1, price, t.groupCredits));
             Pack.HostSetTier(tier);
         }
 
